@@ -94,6 +94,7 @@ namespace SvcSentinel.Shared
         }
         #endregion
 
+#if NET
         #region Check Services
         /// <summary>
         /// Service check pass.
@@ -380,5 +381,6 @@ namespace SvcSentinel.Shared
             }
         }
         #endregion
+#endif
     }
 }

@@ -83,6 +83,37 @@ namespace SOLMEVIO.Tools.RelayClient
             _log = log;
         }
 
+        /// <summary>
+        /// Opens or creates the outbox file. Ownership is decided first, so only the owner sets a
+        /// file aside that is not a usable database (SQLITE_CORRUPT or SQLITE_NOTADB). Any other
+        /// failure closes what was opened, releases the lock and is thrown.
+        /// </summary>
+        public static OutboxStore Open(RelayClientOptions options, TimeProvider time, ILogger log)
+        {
+            var store = new OutboxStore(options, time, log);
+            try
+            {
+                store.AcquireOwnership();
+                try
+                {
+                    store.OpenConnections();
+                }
+                catch (SqliteException ex) when (store.IsOwner && (ex.SqliteErrorCode == 11 || ex.SqliteErrorCode == 26))
+                {
+                    store.CloseConnections();
+                    store.SetAside();
+                    store.OpenConnections();
+                }
+                return store;
+            }
+            catch
+            {
+                store.CloseConnections();
+                store.ReleaseLock();
+                throw;
+            }
+        }
+
         public long Count => Volatile.Read(ref _count);
         public long Bytes => Volatile.Read(ref _bytes);
         public long DeadCount => Volatile.Read(ref _dead);

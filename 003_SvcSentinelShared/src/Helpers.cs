@@ -94,7 +94,37 @@ namespace SvcSentinel.Shared
         }
         #endregion
 
+        #region Service Environment
+        /// <summary>
+        /// The hosting environment's name: Production unless ASPNETCORE_ENVIRONMENT or
+        /// DOTNET_ENVIRONMENT names another.
+        /// </summary>
+        public static string GetServiceEnvironment()
+        {
+            var name = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
+            if (string.IsNullOrWhiteSpace(name))
+                name = Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT");
+            return string.IsNullOrWhiteSpace(name) ? "Production" : name!;
+        }
+        #endregion
+
 #if NET
+        #region Sync Services Managed
+        /// <summary>
+        /// Sync the managed services: applies the "SvcSentinel_Settings" section of the file the
+        /// tray editor saves (Settings.ConfigFilePath) now, and again on every save.
+        /// </summary>
+        public static Task SyncServicesManaged()
+        {
+            var folder = Directory.CreateDirectory(Path.GetDirectoryName(Settings.ConfigFilePath)!).FullName;
+            var configuration = new ConfigurationBuilder().SetBasePath(folder)
+                .AddJsonFile(Path.GetFileName(Settings.ConfigFilePath), optional: true, reloadOnChange: true).Build();
+            Microsoft.Extensions.Primitives.ChangeToken.OnChange(() => configuration.GetReloadToken(),
+                () => Task.Run(() => AssignSettings(configuration.GetSection("SvcSentinel_Settings"))));
+            return AssignSettings(configuration.GetSection("SvcSentinel_Settings"));
+        }
+        #endregion
+
         #region Check Services
         /// <summary>
         /// Service check pass.
@@ -252,7 +282,7 @@ namespace SvcSentinel.Shared
                 try
                 {
                     var body = new StringContent(
-                        JsonConvert.SerializeObject(new { exePath = app.Path }),
+                        JsonConvert.SerializeObject(new { Path = app.Path }),
                         Encoding.UTF8,
                         "application/json");
 
@@ -282,7 +312,7 @@ namespace SvcSentinel.Shared
         /// True when the restart slot due today has been reached and has not yet fired. Parse
         /// errors return false, so a malformed schedule never restarts the service.
         /// </summary>
-        private static bool ShouldScheduledRestart(MonitoredService svc)
+        internal static bool ShouldScheduledRestart(MonitoredService svc)
         {
             if (string.IsNullOrWhiteSpace(svc.RestartTime))
                 return false;

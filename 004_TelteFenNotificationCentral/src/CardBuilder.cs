@@ -41,7 +41,7 @@ public static class CardBuilder
                         NotificationText.Truncate(f.Value, 500)))
                     .ToList(),
                 Lines: [],
-                MoreLines: 0,
+                MoreCount: 0,
                 Source: who,
                 OccurredUtc: only.OccurredUtc,
                 IsTest: isTest);
@@ -54,14 +54,14 @@ public static class CardBuilder
                 AsCardTitle(b),
                 NotificationText.SafeLink(b.Url),
                 b.ShownLevel)).ToList();
-        // For example, 14 items with maxLines 10 give 10 lines and MoreLines 4.
+        // For example, 14 items with maxLines 10 give 10 lines and MoreCount 4.
         return new NotificationCard(
             Title: $"{items.Count} new notifications",
             Text: null,
             Level: items.Max(b => b.ShownLevel),
             Url: null,
             Facts: [], Lines: lines,
-            MoreLines: items.Count - lines.Count,
+            MoreCount: items.Count - lines.Count,
             Source: who,
             OccurredUtc: ordered[0].OccurredUtc,
             IsTest: isTest);
@@ -72,7 +72,7 @@ public static class CardBuilder
     /// </summary>
     public static NotificationItem TestItem(string app, string tenant, string scope, DateTimeOffset now) =>
         new(
-            Id: "test-" + Guid.NewGuid().ToString("N"),
+            EventId: "test-" + Guid.NewGuid().ToString("N"),
             App: app, Tenant: tenant, Scope: scope,
             EventType: "Notification.Test",
             Level: NotificationLevel.Success,
@@ -81,7 +81,6 @@ public static class CardBuilder
             Url: null,
             Facts: [],
             OccurredUtc: now,
-            Source: null,
             Resolved: false);
 
     /// <summary>The small monospace meta line beneath the body.</summary>

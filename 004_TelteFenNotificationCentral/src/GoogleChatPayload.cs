@@ -124,7 +124,7 @@ public static class GoogleChatPayload
                 },
             }),
         };
-        return root.ToJsonString(SlackPayload.Serialize);
+        return root.ToJsonString(SlackPayload.JsonOptions);
     }
 
     private static JsonObject Paragraph(string html) =>

@@ -90,7 +90,7 @@ public static class PagerDutyPayload
 
         // Serializes with the options defined on SlackPayload, so both payload builders share one
         // JSON output setting.
-        return root.ToJsonString(SlackPayload.Serialize);
+        return root.ToJsonString(SlackPayload.JsonOptions);
     }
 
     /// <summary>Maps the level to PagerDuty's severity vocabulary (Success -> info).</summary>

@@ -64,7 +64,8 @@ public class Program
             o.BaseUrl = "https://api.vendor.example/notificationcentral";
             o.LicenseToken = Licensing.CurrentToken;
         });
-        services.AddRelayClient(o => SvcSentinelRelay.Tune(o, Environment.GetEnvironmentVariable));
+        services.AddNotificationCentralRelay(SvcSentinelRelay.OutboxPath(Settings.ProgramDataPath),
+            o => SvcSentinelRelay.Tune(o, Environment.GetEnvironmentVariable));
         services.AddSingleton<AlertOutboxMonitor>(sp => new AlertOutboxMonitor(() =>
             sp.GetService<IRelayStatusSource>()?.GetStatus()));
 
@@ -81,6 +82,9 @@ public class Program
             sp.GetRequiredService<AlertOutboxMonitor>()));
 
         services.AddAlertDispatcher();
+
+        services.AddEndpointsApiExplorer();
+        services.AddSwaggerGen();
 
         services.AddHangfire(x => x
                 .UseMemoryStorage()
@@ -99,6 +103,7 @@ public class Program
         // License gate: validate the stored license or start the free trial before
         // any monitoring begins, then sync the managed services. Monitoring stays
         // off until a license or trial is active.
+        Settings.MonitoringAllowed = Licensing.MonitoringAllowed;
         try
         {
             if (await Licensing.EnsureLicensedAsync())

@@ -24,7 +24,25 @@ namespace SvcSentinel
 		/// </summary>
 		public static string ConfigFilePath = Path.Combine(Settings.ConfigsPath, "SvcSentinel.json");
 		public static string PausedPath = Path.Combine(ProgramDataPath, "Paused");
+		/// <summary>
+		/// The folder of the running program, where the service's appsettings.{environment}.json lives.
+		/// </summary>
+		public static string ExePath = AppContext.BaseDirectory;
+		/// <summary>
+		/// The log folder's name under the data folder (ProgramDataPath, or the working folder in Development).
+		/// </summary>
+		public static string DataFolderBase = "Log";
 		#endregion Application Paths
+
+		#region Log files
+		/// <summary>
+		/// How many daily files each file log keeps; reuse lets more than one process write to the same file.
+		/// </summary>
+		public static int LogCount = 31;
+		public static int LogCountDebug = 7;
+		public static bool ReuseLogs = true;
+		public static bool ReuseLogsDebug = true;
+		#endregion Log files
 
 		#region Log levels
 		public static string LogLevel = "Error";

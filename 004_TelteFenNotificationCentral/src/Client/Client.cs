@@ -39,6 +39,14 @@ public sealed class NotificationCentralException : Exception
     public string Error { get; }
     public string Detail { get; }
 
+    public NotificationCentralException(int statusCode, string error, string? detail)
+        : base(string.IsNullOrWhiteSpace(detail) ? error : $"{error}: {detail}")
+    {
+        StatusCode = statusCode;
+        Error = error;
+        Detail = detail ?? string.Empty;
+    }
+
     /// <summary><c>not_configured</c> — never treated as transient.</summary>
     public const string NotConfigured = "not_configured";
 
@@ -61,6 +69,9 @@ public sealed class NotificationCentralException : Exception
 /// </summary>
 public sealed class NotificationCentralClientOptions
 {
+    /// <summary>The configuration section the options are bound from.</summary>
+    public const string SectionName = "NotificationCentral";
+
     /// <summary>Local development default.</summary>
     public const string DefaultBaseUrl = "http://127.0.0.1:61034";
 

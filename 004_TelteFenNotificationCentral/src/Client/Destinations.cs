@@ -10,12 +10,6 @@ namespace TelteFen.NotificationCentral.Client;
 // over HTTP by an admin surface.
 //=============================================================================
 
-/// <summary>A destination as Notification Central reports it back — the configured
-/// fields only, without the signing secret.</summary>
-public sealed record DestinationInfo(
-    string DestId, string Kind, string Target, string Status, bool Enabled,
-    DateTimeOffset CreatedUtc, DateTimeOffset UpdatedUtc);
-
 /// <summary>A newly created destination, returned alongside its one-time signing
 /// secret and, for an email destination in <c>awaiting-verification</c>, the
 /// plaintext pairing code (shown exactly once).</summary>

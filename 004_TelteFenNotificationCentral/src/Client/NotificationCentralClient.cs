@@ -7,7 +7,7 @@ namespace TelteFen.NotificationCentral.Client;
 
 /// <summary>
 /// Typed client for TelteFen Tools — Notification Central. Inject via DI
-/// (<see cref="NotificationCentralServiceCollectionExtensions.AddSgutNotificationCentral"/>)
+/// (<see cref="NotificationCentralServiceCollectionExtensions.AddNotificationCentralClient"/>)
 /// and call <see cref="PublishAsync"/> / the destination methods. Non-success replies,
 /// network failures and request timeouts are raised as <see cref="NotificationCentralException"/>.
 /// </summary>
@@ -27,7 +27,7 @@ public sealed partial class NotificationCentralClient
     private readonly Func<NotificationCentralClientOptions> _options;
 
     /// <summary>DI constructor; registered via
-    /// <see cref="NotificationCentralServiceCollectionExtensions.AddSgutNotificationCentral"/>.</summary>
+    /// <see cref="NotificationCentralServiceCollectionExtensions.AddNotificationCentralClient"/>.</summary>
     public NotificationCentralClient(HttpClient http, Func<NotificationCentralClientOptions> options)
     {
         _http = http ?? throw new ArgumentNullException(nameof(http));
@@ -41,13 +41,13 @@ public sealed partial class NotificationCentralClient
     public async Task<EventAccepted> PublishAsync(EventRequest request, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(request);
-        // Stamp returns a copy, so the caller's request object keeps its missing id and time.
-        return await SendAsync<EventAccepted>(HttpMethod.Post, NotificationCentralPaths.ProducerEventsPath, Stamp(request), ct, requireResult: false)
+        // Prepare returns a copy, so the caller's request object keeps its missing id and time.
+        return await SendAsync<EventAccepted>(HttpMethod.Post, NotificationCentralPaths.ProducerEventsPath, Prepare(request), ct, requireResult: false)
             .ConfigureAwait(false);
     }
 
     /// <summary>Assigns an event id when none is set and the current time when no occurrence time is set.</summary>
-    internal static EventRequest Stamp(EventRequest request)
+    internal static EventRequest Prepare(EventRequest request)
         => request with
         {
             EventId = string.IsNullOrWhiteSpace(request.EventId)
@@ -58,7 +58,7 @@ public sealed partial class NotificationCentralClient
 
     /// <summary>Lists a tenant's destinations, optionally narrowed to a <paramref name="scope"/>.</summary>
     public async Task<IReadOnlyList<DestinationInfo>> ListDestinationsAsync(
-        string tenant,
+        string? tenant,
         string? scope = null,
         CancellationToken ct = default)
     {
@@ -69,10 +69,10 @@ public sealed partial class NotificationCentralClient
                ?? [];
     }
 
-    /// <summary>Gets one destination of a tenant.</summary>
-    public Task<DestinationInfo> GetDestinationAsync(Guid id, string tenant, CancellationToken ct = default)
+    /// <summary>Gets one destination of a tenant; <c>null</c> when it does not exist (404).</summary>
+    public Task<DestinationInfo?> GetDestinationAsync(Guid id, string? tenant, CancellationToken ct = default)
         => SendAsync<DestinationInfo>(HttpMethod.Get,
-            Path(id, tenant), body: null, ct, requireResult: true)!;
+            Path(id, tenant), body: null, ct, requireResult: true, nullOn404: true);
 
     /// <summary>Creates a destination. The response is the created destination; its signing secret
     /// can be fetched again with <see cref="GetSigningSecretAsync"/>.</summary>
@@ -81,18 +81,18 @@ public sealed partial class NotificationCentralClient
         return await SendAsync<CreatedDestination>(HttpMethod.Post, "/destinations", request, ct, requireResult: false).ConfigureAwait(false);
     }
 
-    /// <summary>Updates a destination's mutable fields.</summary>
-    public Task<DestinationInfo> UpdateDestinationAsync(
+    /// <summary>Updates a destination's mutable fields; <c>null</c> when it does not exist (404).</summary>
+    public Task<DestinationInfo?> UpdateDestinationAsync(
         Guid id,
-        string tenant,
+        string? tenant,
         UpdateDestinationRequest request,
         CancellationToken ct = default)
         => SendAsync<DestinationInfo>(HttpMethod.Patch,
-            Path(id, tenant), request, ct, requireResult: true)!;
+            Path(id, tenant), request, ct, requireResult: true, nullOn404: true);
 
     /// <summary>Removes a destination. <c>false</c> when it does not exist
     /// (404); other non-success statuses raise.</summary>
-    public async Task<bool> DeleteDestinationAsync(Guid id, string tenant, CancellationToken ct = default)
+    public async Task<bool> DeleteDestinationAsync(Guid id, string? tenant, CancellationToken ct = default)
     {
         // This overload returns the raw response without checking its status, which lets the 404
         // case be told apart.
@@ -108,14 +108,14 @@ public sealed partial class NotificationCentralClient
     }
 
     /// <summary>Connectivity + credential diagnostic for a destination.</summary>
-    public async Task<TestResult> TestDestinationAsync(Guid id, string tenant, CancellationToken ct = default)
+    public async Task<TestResult> TestDestinationAsync(Guid id, string? tenant, CancellationToken ct = default)
         => (await SendAsync<TestResult>(HttpMethod.Post,
             Path(id, tenant, "/test"), body: null, ct, requireResult: false).ConfigureAwait(false))!;
 
     /// <summary>Recent delivery attempts for a destination; <paramref name="take"/> is clamped to 1–500.</summary>
     public async Task<IReadOnlyList<DeliveryInfo>> ListDeliveriesAsync(
         Guid id,
-        string tenant,
+        string? tenant,
         int take = 50,
         CancellationToken ct = default)
     {
@@ -129,13 +129,13 @@ public sealed partial class NotificationCentralClient
                ?? [];
     }
 
-    /// <summary>Fetches the destination's signing secret again.</summary>
-    public async Task<string?> GetSigningSecretAsync(Guid id, string tenant, CancellationToken ct = default)
+    /// <summary>Fetches the destination's signing secret again; <c>null</c> when the destination does not exist (404).</summary>
+    public async Task<string?> GetSigningSecretAsync(Guid id, string? tenant, CancellationToken ct = default)
     {
         var answer = await SendAsync<SecretAnswer>(
-            HttpMethod.Get, Path(id, tenant, "/signing-secret"), body: null, ct, requireResult: true)
+            HttpMethod.Get, Path(id, tenant, "/signing-secret"), body: null, ct, requireResult: true, nullOn404: true)
             .ConfigureAwait(false);
-        // Null when the reply carries no secret.
+        // Null when the reply carries no secret or the destination is not found.
         return answer?.SigningSecret;
     }
 
@@ -159,7 +159,7 @@ public sealed partial class NotificationCentralClient
     }
 
     /// <summary>Path + <c>?a=..&b=..</c> (or the bare path), tenant first then the extras.</summary>
-    private static string Path(Guid id, string tenant, string tail = "", ValueTuple<string, string?> extra = default)
+    private static string Path(Guid id, string? tenant, string tail = "", ValueTuple<string, string?> extra = default)
         => $"/destinations/{id:D}{tail}" + Query(("tenant", tenant), extra);
 
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body, CancellationToken ct)
@@ -185,7 +185,7 @@ public sealed partial class NotificationCentralClient
         {
             throw new NotificationCentralException(
                 0,
-                "No authentication configured.",
+                NotificationCentralException.NotConfigured,
                 options.LicenseToken is null
                     ? "Notification Central uses a license key only; configure AppKeys before calling it."
                     : "Refresh the license key; the current key is not usable for the current call.");
@@ -199,12 +199,12 @@ public sealed partial class NotificationCentralClient
         // A license token is a credential — never sent over plaintext except to a loopback host.
         if (!string.IsNullOrEmpty(token) && apiRoot.Scheme != Uri.UriSchemeHttps && !apiRoot.IsLoopback)
             throw new NotificationCentralException(0,
-                "No authentication configured.",
+                NotificationCentralException.NotConfigured,
                 "Use an https:// base URL, or a loopback host for local development.");
 
-        // The path starts with "/", so it is resolved against the host of apiRoot and any path on
-        // apiRoot is replaced. With a relative Uri, a BaseAddress on the HttpClient plays no part.
-        var request = new HttpRequestMessage(method, new Uri(apiRoot, path));
+        // The path is appended to apiRoot, so a path in the base URL and the API prefix stay in
+        // front of it. With an absolute Uri, a BaseAddress on the HttpClient plays no part.
+        var request = new HttpRequestMessage(method, new Uri(apiRoot.AbsoluteUri + path));
         try
         {
             // License token takes precedence: when present, send the X-SOLMEVIO-Token header; the AppKey remains the fallback.
@@ -254,6 +254,27 @@ public sealed partial class NotificationCentralClient
             // response and must dispose it.
             request.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Sends the request and reads the JSON reply as <typeparamref name="T"/>. A non-success reply raises
+    /// <see cref="NotificationCentralException"/>, except a 404 when <paramref name="nullOn404"/> is set,
+    /// which gives null. An empty or <c>null</c> body gives null, or raises when <paramref name="requireResult"/> is set.
+    /// </summary>
+    private async Task<T?> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken ct,
+        bool requireResult, bool nullOn404 = false)
+        where T : class
+    {
+        using var response = await SendAsync(method, path, body, ct).ConfigureAwait(false);
+        if (nullOn404 && response.StatusCode == System.Net.HttpStatusCode.NotFound)
+            return null;
+        await EnsureSuccessAsync(response, ct).ConfigureAwait(false);
+        var text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+        var result = string.IsNullOrWhiteSpace(text) ? null : JsonSerializer.Deserialize<T>(text, Json);
+        if (result is null && requireResult)
+            throw new NotificationCentralException((int)response.StatusCode, "empty_response",
+                "Notification Central answered without a result.");
+        return result;
     }
 
     private static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken ct)

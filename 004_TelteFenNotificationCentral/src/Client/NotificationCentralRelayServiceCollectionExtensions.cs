@@ -46,9 +46,9 @@ public static class NotificationCentralRelayServiceCollectionExtensions
         o.MaxFileBytes = 80L * 1024 * 1024;
         // 64 KiB, the same cap the central side applies to one payload.
         o.MaxItemBytes = DefaultMaxItemBytes;
-        // When the outbox reaches MaxOutboxBytes, Block is the policy applied to new items instead
-        // of a drop.
-        o.FullPolicy = OutboxFullPolicy.Block;
+        // When the outbox reaches MaxOutboxBytes, new items are refused (RejectNew) instead of
+        // dropping old ones.
+        o.FullPolicy = OutboxFullPolicy.RejectNew;
         o.DurableCommits = true;
         // A zero age sets no wait for further items before a batch is formed.
         o.MaxBatchAge = TimeSpan.Zero;

@@ -49,7 +49,7 @@ public static class NotificationCentralServiceCollectionExtensions
         {
             // The switch between the HTTP centre and the relay lives in the relay extensions' own
             // factory.
-            return NotificationCentralRelayServiceCollectionExtensions.ResolvePublisher(sp);
+            return NotificationCentralRelayServiceCollectionExtensions.CreatePublisher(sp);
         });
         // The hosted service is the same singleton that producers write into. A separate instance
         // would run a loop over a queue nobody fills.

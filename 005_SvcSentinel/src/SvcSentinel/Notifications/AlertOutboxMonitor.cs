@@ -67,7 +67,7 @@ internal sealed class AlertOutboxMonitor(Func<RelayStatus?>? status = null)
                     @"Free some disk space or check that the service can write to C:\ProgramData\SvcSentinel\Notifications, then see the SvcSentinel log.", true);
 
         // A disk guard or disk-full error is a problem even when nothing is waiting yet.
-        if (record is not null && (record.LastErrorKind == RelayErrorKind.DiskFull || record.DiskGuardActive))
+        if (record is not null && (record.LastErrorKind == RelayErrorKind.OutboxUnavailable || record.DiskGuardActive))
             return ("The notification outbox cannot take new alerts reliably (the disk is nearly full or the outbox file cannot be used). " +
                     @"Free some disk space or check that the service can write to C:\ProgramData\SvcSentinel\Notifications, then see the SvcSentinel log.", true);
 
@@ -76,11 +76,11 @@ internal sealed class AlertOutboxMonitor(Func<RelayStatus?>? status = null)
             var cause = record.LastErrorKind switch
                 {
                 RelayErrorKind.Network => "SOLMEVIO cannot be reached from this computer",
-                RelayErrorKind.ServerError => "SOLMEVIO is busy",
+                RelayErrorKind.ServerUnavailable => "SOLMEVIO is busy",
                 RelayErrorKind.RateLimited => "SOLMEVIO asked for a short pause",
-                RelayErrorKind.Unconfigured => "there is no license yet",
-                RelayErrorKind.Unauthorized => "the license was not accepted",
-                RelayErrorKind.Rejected => "SOLMEVIO did not accept them",
+                RelayErrorKind.NoLicence => "there is no license yet",
+                RelayErrorKind.LicenceRefused => "the license was not accepted",
+                RelayErrorKind.ClientError => "SOLMEVIO did not accept them",
                 _ => "they are being sent"
                 };
 

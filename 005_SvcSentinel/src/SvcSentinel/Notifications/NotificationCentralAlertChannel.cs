@@ -80,7 +80,7 @@ internal sealed class NotificationCentralAlertChannel : IAlertChannel
         ArgumentNullException.ThrowIfNull(alert, nameof(alert));
 
         return new EventRequest(
-            DestinationId: string.Empty,
+            Tenant: string.Empty,
             EventType: alert.EventType,
             Title: Cut(string.IsNullOrWhiteSpace(alert.Title) ? alert.EventType : alert.Title, MaxTitle)!,
             Severity: alert.Severity.ToString(),
@@ -92,10 +92,10 @@ internal sealed class NotificationCentralAlertChannel : IAlertChannel
                 .Take(MaxFacts)
                 .Select(f => new FactLine(f.Name, f.Value ?? string.Empty))
                 .ToList() is { Count: > 0 } facts ? facts : null,
-            ClientEventId: alert.EventId.ToString("N"),
+            EventId: alert.EventId.ToString("N"),
             OccurredUtc: AsUtc(alert.OccurredUtc),
             DedupKey: Cut(alert.DedupKey, MaxDedupKey),
-            Clear: alert.Resolved);
+            Resolved: alert.Resolved);
     }
 
     /// <summary>The API requires a UTC timestamp ("occurredUtc") with an offset; a local time is converted, any other is taken as UTC.</summary>

@@ -65,7 +65,7 @@ internal sealed class NotificationsLocalService
         {
             // The whole list is fetched, not only this computer's, and the presence flag is
             // derived from it locally.
-            var destinations = await _client.ListDestinationsAsync(cancellationToken: ct);
+            var destinations = await _client.ListDestinationsAsync(tenant: null, ct: ct);
 
             // Remember whether this computer has any destination.
             _presence?.Set(DestinationPresence.AnyFor(destinations, _computer()));
@@ -161,7 +161,7 @@ internal sealed class NotificationsLocalService
 
         return Call(async () =>
         {
-            var updated = await _client.UpdateDestinationAsync(id, change: change, cancellationToken: ct);
+            var updated = await _client.UpdateDestinationAsync(id, tenant: null, change, ct);
 
             _presence?.Invalidate();
 
@@ -174,7 +174,7 @@ internal sealed class NotificationsLocalService
     public Task<LocalAnswer> DeleteAsync(Guid id, CancellationToken ct)
         => Call(async () =>
         {
-            var deleted = await _client.DeleteDestinationAsync(id, cancellationToken: ct);
+            var deleted = await _client.DeleteDestinationAsync(id, tenant: null, ct);
 
             _presence?.Invalidate();
 
@@ -185,7 +185,7 @@ internal sealed class NotificationsLocalService
     public Task<LocalAnswer> TestAsync(Guid id, CancellationToken ct)
         => Call(async () =>
         {
-            var result = await _client.TestDestinationAsync(id, cancellationToken: ct);
+            var result = await _client.TestDestinationAsync(id, tenant: null, ct);
 
             return LocalAnswer.Ok(new NotificationTestResult {Outcome = result.Outcome, HttpStatus = result.HttpStatus, Error = result.Error, ElapsedMs = result.ElapsedMs});
         });
@@ -194,7 +194,7 @@ internal sealed class NotificationsLocalService
         => Call(async () =>
         {
             // take is clamped to 1..200; for example 0 becomes 1 and 500 becomes 200.
-            var deliveries = await _client.ListDeliveriesAsync(id, take: Math.Clamp(take, 1, 200), cancellationToken: ct);
+            var deliveries = await _client.ListDeliveriesAsync(id, tenant: null, Math.Clamp(take, 1, 200), ct);
 
             return LocalAnswer.Ok(deliveries.Select(d => new NotificationDelivery
                 {
@@ -209,7 +209,7 @@ internal sealed class NotificationsLocalService
     public Task<LocalAnswer> SecretAsync(Guid id, CancellationToken ct)
         => Call(async () =>
         {
-            var secret = await _client.GetSigningSecretAsync(id, cancellationToken: ct);
+            var secret = await _client.GetSigningSecretAsync(id, tenant: null, ct);
 
             return secret is null
                 ? LocalAnswer.Fail(404, "no_secret", "Only Webhook destinations have a signing secret (or the destination no longer exists).")

@@ -61,7 +61,9 @@ public class Program
         // Every NotificationCentral call carries the current license token.
         services.AddNotificationCentralClient(o =>
         {
-            o.BaseUrl = "https://api.vendor.example/notificationcentral";
+            // SVCSENTINEL_NOTIFICATIONCENTRAL_URL points it elsewhere, as SVCSENTINEL_RELAY_URL does the relay.
+            var centralUrl = Environment.GetEnvironmentVariable("SVCSENTINEL_NOTIFICATIONCENTRAL_URL")?.Trim();
+            o.BaseUrl = !string.IsNullOrEmpty(centralUrl) && SvcSentinelRelay.IsAcceptable(centralUrl) ? centralUrl : "https://api.vendor.example/notificationcentral";
             o.LicenseToken = Licensing.CurrentToken;
         });
         services.AddNotificationCentralRelay(SvcSentinelRelay.OutboxPath(Settings.ProgramDataPath),
@@ -141,6 +143,8 @@ public class Program
                 var (ok, error) = await Licensing.StartTrialAsync(req?.Email);
                 return ok ? Results.Ok(Licensing.Snapshot()) : Results.BadRequest(new { error });
             });
+
+        app.MapNotificationsApi();
 
         app.UseHangfireDashboard(options: new DashboardOptions
         {

@@ -4,6 +4,5 @@ internal static class ApplicationConfiguration
 	{
 		Application.EnableVisualStyles();
 		Application.SetCompatibleTextRenderingDefault(false);
-		Application.SetHighDpiMode(HighDpiMode.Unaware);
 	}
 }

@@ -11,7 +11,7 @@ namespace SvcSentinel_UI;
 
 /// <summary>
 /// SvcSentinel's usage of SOLMEVIO.Tools.LicensingUI. The tray holds no license logic of its
-/// own - it reads everything from the service process (GET /api/license/status) and
+/// own - it reads everything from the service process (GET /api/license) and
 /// forwards actions (POST /api/license/*).
 /// </summary>
 internal static class LicenseScreen
@@ -79,7 +79,7 @@ internal sealed class ServiceLicenseAdapter : ILicenseScreenAdapter
     {
         try
         {
-            var json = await _http.GetStringAsync(BaseUrl + "/api/license/status");
+            var json = await _http.GetStringAsync(BaseUrl + "/api/license");
             Store(ParseSnapshot(json));
         }
         catch (Exception ex) when (IsUnreachable(ex) || ex is JsonException)
@@ -89,16 +89,16 @@ internal sealed class ServiceLicenseAdapter : ILicenseScreenAdapter
         }
     }
 
-    public string StatusText => _unreachable ?? (string?)_snapshot?["text"] ?? "unknown";
+    public string StatusText => _unreachable ?? (string?)_snapshot?["message"] ?? "unknown";
 
     public LicenseScreenState State =>
-        _snapshot is not null && Enum.TryParse<LicenseScreenState>((string?)_snapshot["state"], out var state)
+        _snapshot is not null && Enum.TryParse<LicenseScreenState>((string?)_snapshot["screenState"], out var state)
             ? state
             : LicenseScreenState.NoLicense;
 
     public string? ExpiryWarning => (string?)_snapshot?["expiryWarning"];
 
-    public string ComputerName => (string?)_snapshot?["computer"] is { Length: > 0 } result ? result : Environment.MachineName;
+    public string ComputerName => (string?)_snapshot?["machineName"] is { Length: > 0 } result ? result : Environment.MachineName;
 
     public AppLicenseDetails? Details
     {
@@ -125,7 +125,7 @@ internal sealed class ServiceLicenseAdapter : ILicenseScreenAdapter
     public bool CanStartTrial => (bool?)_snapshot?["canStartTrial"] ?? false;
     public int TrialDays => 7;
     public bool FreeTier => false;
-    public bool HasPurchasedLicense => (bool?)_snapshot?["hasPurchasedLicense"] ?? false;
+    public bool HasPurchasedLicense => (bool?)_snapshot?["hasLicense"] ?? false;
 
     public string PurchaseUrl => "https://www.vendor.example/products_services";
     public string PrivacyUrl => "https://www.vendor.example/privacy";
@@ -149,7 +149,7 @@ internal sealed class ServiceLicenseAdapter : ILicenseScreenAdapter
         string text;
         try
         {
-            text = await File.ReadAllTextAsync(path);
+            text = File.ReadAllText(path);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
@@ -159,7 +159,7 @@ internal sealed class ServiceLicenseAdapter : ILicenseScreenAdapter
         {
             return (false, "The license file is empty.");
         }
-        return await PostAsync("/api/license/import", new { text });
+        return await PostAsync("/api/license/import", new { Content = text });
     }
 
     public Task<(bool Ok, string? Error)> StartTrialAsync(string email, Action<string>? progress)

@@ -3,13 +3,17 @@ using Flurl.Http;
 using Flurl.Http.Newtonsoft;
 using Hangfire;
 using Hangfire.MemoryStorage;
+using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
+using Newtonsoft.Json;
 using SOLMEVIO.Tools;
 using SOLMEVIO.Tools.LicensingUI;
 using SOLMEVIO.Tools.WinFormsKit;
@@ -60,37 +64,7 @@ internal static class Program
 			Task.Run(() => Helpers.AssignSettings(updatedSettingsSection));
 		});
 
-		var builder = WebApplication.CreateBuilder(args);
-		builder.WebHost.UseUrls($"http://127.0.0.1:{ApiPort}");
-		builder.Logging.SetMinimumLevel(LogLevel.Warning);
-		builder.Services.AddHangfire(x => x.UseMemoryStorage());
-		builder.Services.AddHangfireServer(options =>
-		{
-			options.WorkerCount = 2;
-			options.SchedulePollingInterval = TimeSpan.FromSeconds(5);
-		});
-
-		var app = builder.Build();
-
-		app.MapGet("/api/health", () => Environment.MachineName);
-
-		app.MapPost("/api/launch", (LaunchRequest req) =>
-		{
-			if (string.IsNullOrWhiteSpace(req.Path))
-			{
-				return Results.BadRequest("Path is required.");
-			}
-			try
-			{
-				System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(req.Path) { UseShellExecute = true });
-				return Results.Ok();
-			}
-			catch (Exception ex)
-			{
-				Log.Error(ex, "Failed to launch application {Path}", req.Path);
-				return Results.Problem(ex.Message);
-			}
-		});
+		var app = BuildApi($"http://127.0.0.1:{ApiPort}");
 
 		app.RunAsync(cts.Token);
 
@@ -104,5 +78,55 @@ internal static class Program
 		ThemeManager.FollowSystem();
 
 		Application.Run(new TrayApplicationContext(cts, SvcSentinelUpdates.ForProduct(), configure));
+	}
+
+	/// <summary>The local API (/api/health, /api/launch) and the Hangfire server that runs the watchdog.</summary>
+	internal static IWebHost BuildApi(string url)
+	{
+		return WebHost.CreateDefaultBuilder()
+			.UseUrls(url)
+			.ConfigureLogging(logging => logging.SetMinimumLevel(LogLevel.Warning))
+			.ConfigureServices(services =>
+			{
+				services.AddRouting();
+				services.AddHangfire(x => x.UseMemoryStorage().UseSerilogLogProvider());
+				services.AddHangfireServer(options =>
+				{
+					options.WorkerCount = 2;
+					options.SchedulePollingInterval = TimeSpan.FromSeconds(5);
+				});
+			})
+			.Configure(web => web.UseRouter(routes =>
+			{
+				routes.MapGet("/api/health", context => context.Response.WriteAsync(Environment.MachineName));
+
+				routes.MapPost("/api/launch", async context =>
+				{
+					var req = JsonConvert.DeserializeObject<LaunchRequest>(await new StreamReader(context.Request.Body).ReadToEndAsync());
+					if (string.IsNullOrWhiteSpace(req?.Path))
+					{
+						await WriteJson(context, 400, "Path is required.");
+						return;
+					}
+					try
+					{
+						System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(req!.Path) { UseShellExecute = true });
+						context.Response.StatusCode = 200;
+					}
+					catch (Exception ex)
+					{
+						Log.Error(ex, "Failed to launch application {Path}", req!.Path);
+						await WriteJson(context, 500, new { title = "An error occurred while processing your request.", status = 500, detail = ex.Message });
+					}
+				});
+			}))
+			.Build();
+	}
+
+	private static Task WriteJson(HttpContext context, int status, object value)
+	{
+		context.Response.StatusCode = status;
+		context.Response.ContentType = "application/json";
+		return context.Response.WriteAsync(JsonConvert.SerializeObject(value));
 	}
 }

@@ -742,7 +742,7 @@ namespace SvcSentinel_UI.Forms
             _gridApps.Name = "gridApps";
             _gridApps.RowHeadersVisible = false;
             _gridApps.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-            _gridApps.Size = new Size(1582, 838);
+            _gridApps.Size = new Size(976, 420);
             _gridApps.TabIndex = 1;
             _gridApps.CellClick += OnAppsGridCellClick;
             // 

@@ -630,7 +630,7 @@ namespace SvcSentinel_UI.Forms
             {
                 // The field count picks the format: 5 fields is standard, 6 adds seconds, and
                 // anything else is read as seconds plus year.
-                string[] parts = cronExpr.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                string[] parts = cronExpr.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 CronExpressionFormat format = parts.Length switch
                 {
                     5 => CronExpressionFormat.Standard,
@@ -895,7 +895,7 @@ namespace SvcSentinel_UI.Forms
         /// Falls back to the base directory when the process path is unavailable.
         /// </summary>
         private static string InstallFolder =>
-            Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
+            Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly()?.Location) ?? AppContext.BaseDirectory;
 
         /// <summary>
         /// FileVersion of a deployed binary, or "not found"/"unknown".

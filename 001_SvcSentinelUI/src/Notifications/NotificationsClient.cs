@@ -67,7 +67,7 @@ internal sealed class NotificationsClient
         => SendAsync<CreatedNotificationDestination>(HttpMethod.Post, "/destinations", destination);
 
     public Task<NotificationsResult<NotificationDestination>> UpdateAsync(Guid id, NotificationDestinationChange change)
-        => SendAsync<NotificationDestination>(HttpMethod.Patch, $"/destinations/{id:D}", change);
+        => SendAsync<NotificationDestination>(new HttpMethod("PATCH"), $"/destinations/{id:D}", change);
 
     public Task<NotificationsResult<object>> DeleteAsync(Guid id)
         => SendAsync<object>(HttpMethod.Delete, $"/destinations/{id:D}");

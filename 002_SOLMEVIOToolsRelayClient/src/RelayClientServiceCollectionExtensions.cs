@@ -33,8 +33,15 @@ public static class RelayClientServiceCollectionExtensions
     }
 
     /// <summary>Runs the client's loops for the life of the host; the stop flushes within the shutdown timeout.</summary>
-    private sealed class RelayClientHostedService(RelayClient client) : BackgroundService
+    /// <remarks>Not a BackgroundService: that never calls ExecuteAsync when the host stops before the thread pool has started it, so that stop skipped the flush.</remarks>
+    private sealed class RelayClientHostedService(RelayClient client) : IHostedService
     {
-        protected override Task ExecuteAsync(CancellationToken stoppingToken) => client.RunAsync(stoppingToken);
+        public Task StartAsync(CancellationToken cancellationToken)
+        {
+            client.Start();
+            return Task.CompletedTask;
+        }
+
+        public Task StopAsync(CancellationToken cancellationToken) => client.StopAsync(cancellationToken);
     }
 }

@@ -150,6 +150,30 @@ public sealed class ServiceTests(ServiceHost host) : IClassFixture<ServiceHost>
     }
 
     [Fact]
+    public void The_service_writes_its_std_and_raw_logs_in_the_data_folder()
+    {
+        // Program.Main puts both daily logs in {ProgramDataPath}/Log; the licence gate's refusal at start is in each.
+        foreach (var name in new[] { "StdLogs", "RawLogs" })
+        {
+            var file = Assert.Single(Directory.GetFiles(Path.Combine(host.Dir, Settings.DataFolderBase), name + "-*.log"));
+            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            Assert.Contains("could not start its trial", reader.ReadToEnd());
+        }
+    }
+
+    [Fact]
+    public async Task The_dashboard_answers_local_requests_and_swagger_lists_the_licence_api()
+    {
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client.GetAsync("/hangfire")).StatusCode);   // no remote address: not local
+        var dashboard = await host.Factory.Server.SendAsync(c => { c.Request.Path = "/hangfire"; c.Connection.RemoteIpAddress = IPAddress.Loopback; });
+        Assert.Equal(200, dashboard.Response.StatusCode);
+
+        var paths = (await host.Client.GetFromJsonAsync<JsonElement>("/swagger/v1/swagger.json")).GetProperty("paths");
+        foreach (var route in new[] { "/api/license", "/api/license/activate", "/api/license/import", "/api/license/trial" })
+            Assert.True(paths.TryGetProperty(route, out _), route);
+    }
+
+    [Fact]
     public async Task Settings_saved_while_the_service_runs_take_effect()
     {
         host.SaveSettings("Keeper", "Added");

@@ -1,7 +1,7 @@
 // Stand-in for the NotificationCentral server: the destination, test, deliveries, signing-secret and
 // events calls as 004's NotificationCentralClient makes them (licence token in X-SOLMEVIO-Token, or an
 // app key in Authorization), plus the events the relay hands over. Destinations, deliveries and seen
-// event ids are kept in memory.
+// event ids are kept in memory. Each delivery's body and signature come from 004's own payload classes.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
@@ -9,6 +9,7 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using TelteFen.NotificationCentral;
 
 namespace CloudStandIn;
 
@@ -118,7 +119,7 @@ internal sealed class Centre(ILogger<Centre> log)
         var d = new Destination { Tenant = TenantOf(body.Tenant, credential), Name = body.Name.Trim(), CreatedBy = body.CreatedBy ?? "" };
         if (Check(d, body.Kind ?? "", body.Target ?? "", body.EventTypes, body.MinSeverity ?? "Info", body.Scope ?? "") is { } bad) return bad;
         // Only a Webhook signs its posts.
-        d.SigningSecret = d.Kind == "Webhook" ? Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_') : null;
+        d.SigningSecret = d.Kind == "Webhook" ? NotificationSignature.NewSecret() : null;
         _destinations[d.Id] = d;
         return Results.Json(new { destination = d.Info(), signingSecret = d.SigningSecret }, Json, statusCode: 201);
     }
@@ -180,14 +181,14 @@ internal sealed class Centre(ILogger<Centre> log)
         {
             try
             {
-                byte[] body = Payload(kind, d.Tenant, e, id, isTest);
+                byte[] body = Payload(kind, target, d.Tenant, e, id, isTest);
                 using var request = new HttpRequestMessage(HttpMethod.Post, uri) { Content = new ByteArrayContent(body) };
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                 if (secret is not null)
                 {
-                    request.Headers.TryAddWithoutValidation("NotificationCentral-Signature", Sign(secret, at, body));
-                    request.Headers.TryAddWithoutValidation("NotificationCentral-Delivery", id.ToString(CultureInfo.InvariantCulture));
-                    request.Headers.TryAddWithoutValidation("NotificationCentral-Event-Count", "1");
+                    request.Headers.TryAddWithoutValidation(NotificationSignature.HeaderName, NotificationSignature.Create(secret, at, body));
+                    request.Headers.TryAddWithoutValidation(NotificationSignature.DeliveryHeaderName, id.ToString(CultureInfo.InvariantCulture));
+                    request.Headers.TryAddWithoutValidation(NotificationSignature.EventCountHeaderName, "1");
                 }
                 using HttpResponseMessage response = await _http.SendAsync(request);
                 status = (int)response.StatusCode;
@@ -220,34 +221,28 @@ internal sealed class Centre(ILogger<Centre> log)
         return delivery;
     }
 
-    /// <summary>A Webhook gets the notificationcentral.delivery batch (004's WebhookPayload shape); a chat gets one line of text.</summary>
-    private static byte[] Payload(string kind, string tenant, Event e, long deliveryId, bool isTest)
+    /// <summary>
+    /// The body for the destination's kind as NotificationSender.BuildBody makes it, from the event as one
+    /// NotificationItem: a chat gets its card, a Webhook the notificationcentral.delivery batch, PagerDuty an
+    /// Events API v2 body with the target as routing key.
+    /// </summary>
+    private static byte[] Payload(string kind, string target, string tenant, Event e, long deliveryId, bool isTest)
     {
-        if (kind == "Webhook")
-            return JsonSerializer.SerializeToUtf8Bytes(new
-            {
-                type = "notificationcentral.delivery", version = 1, deliveryId = deliveryId.ToString(CultureInfo.InvariantCulture), test = isTest, source = (string?)null,
-                events = new[]
-                {
-                    new
-                    {
-                        eventId = e.EventId, app = "", tenant, scope = e.Scope, eventType = e.EventType, severity = e.Severity ?? "Info", title = e.Title, text = e.Text,
-                        url = e.Url, facts = e.Facts ?? [], occurredUtc = e.OccurredUtc ?? DateTimeOffset.UtcNow, dedupKey = e.DedupKey, resolved = e.Resolved
-                    }
-                }
-            }, Json);
-
-        string text = (e.Resolved ? "Resolved: " : "") + $"[{e.Severity ?? "Info"}] {e.Title}" + (string.IsNullOrWhiteSpace(e.Text) ? "" : "\n" + e.Text)
-                      + string.Concat((e.Facts ?? []).Select(f => $"\n{f.Name}: {f.Value}"));
-        return kind == "Discord" ? JsonSerializer.SerializeToUtf8Bytes(new { content = text }) : JsonSerializer.SerializeToUtf8Bytes(new { text });
-    }
-
-    /// <summary>NotificationCentral-Signature: t=unix seconds, h=hex HMAC-SHA256(secret, "{t}." + body).</summary>
-    private static string Sign(string secret, DateTimeOffset at, byte[] body)
-    {
-        long unix = at.ToUnixTimeSeconds();
-        byte[] signed = [.. Encoding.ASCII.GetBytes(unix.ToString(CultureInfo.InvariantCulture) + "."), .. body];
-        return "t=" + unix.ToString(CultureInfo.InvariantCulture) + ",h=" + Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), signed));
+        NotificationItem[] items =
+        [
+            new(e.EventId!, "", tenant, e.Scope!, e.EventType!, NotificationLevels.Parse(e.Severity), e.Title!, e.Text!, e.Url!, e.Facts!,
+                e.OccurredUtc ?? DateTimeOffset.UtcNow, e.DedupKey, e.Resolved)
+        ];
+        return Encoding.UTF8.GetBytes(kind switch
+        {
+            "Slack" => SlackPayload.Build(CardBuilder.Build(items, null, isTest)),
+            "Teams" => TeamsPayload.Build(CardBuilder.Build(items, null, isTest)),
+            "Webhook" => WebhookPayload.Build(items, deliveryId.ToString(CultureInfo.InvariantCulture), isTest, null),
+            "Discord" => DiscordPayload.Build(CardBuilder.Build(items, null, isTest)),
+            "GoogleChat" => GoogleChatPayload.Build(CardBuilder.Build(items, null, isTest)),
+            "PagerDuty" => string.Join("\n", PagerDutyPayload.Build(items, target.Trim(), null!).Select(x => x.Body)),
+            _ => throw new ArgumentOutOfRangeException(nameof(kind), $"'{kind}' has no JSON envelope."),
+        });
     }
 
     internal static IResult Error(int status, string error, string detail) => Results.Json(new { error, detail }, Json, statusCode: status);
@@ -257,9 +252,7 @@ internal sealed class Centre(ILogger<Centre> log)
 
 /// <summary>An event: the events call's body or the relay's NotificationEventMessage.</summary>
 internal sealed record Event(string? Tenant, string? EventId, string? EventType, string? Severity, string? Title, string? Text, string? Scope,
-    string? Url, List<Fact>? Facts, DateTimeOffset? OccurredUtc, string? DedupKey, bool Resolved);
-
-internal sealed record Fact(string? Name, string? Value);
+    string? Url, List<FactLine>? Facts, DateTimeOffset? OccurredUtc, string? DedupKey, bool Resolved);
 
 internal sealed record NewDestination(string? Tenant, string? Name, string? Kind, string? Target, List<string>? EventTypes, string? MinSeverity, string? Scope, string? CreatedBy);
 

@@ -1,0 +1,34 @@
+using System.Text;
+using Xunit;
+
+namespace TelteFen.NotificationCentral.Tests;
+
+public class PayloadTests
+{
+    [Fact]
+    public void Each_kind_carries_the_title_and_facts_and_a_signed_body_verifies_only_unchanged_and_in_time()
+    {
+        NotificationItem[] items =
+        [
+            new("e1", "", "tenant", "PC-1", "svcsentinel.service.restart_failed", NotificationLevel.Error, "Spooler did not start",
+                "Tried 3 times.", "", [new FactLine("Host", "srv-07")], DateTimeOffset.UtcNow)
+        ];
+        NotificationCard card = CardBuilder.Build(items, null);
+        string webhook = WebhookPayload.Build(items, "1", false, null);
+        foreach (string body in new[] { SlackPayload.Build(card), TeamsPayload.Build(card), DiscordPayload.Build(card), GoogleChatPayload.Build(card),
+                     webhook, PagerDutyPayload.Build(items, "routing-key", null!).Single().Body })
+        {
+            Assert.Contains("Spooler did not start", body);
+            Assert.Contains("Host", body);
+            Assert.Contains("srv-07", body);
+        }
+
+        string secret = NotificationSignature.NewSecret();
+        byte[] signed = Encoding.UTF8.GetBytes(webhook);
+        DateTimeOffset at = DateTimeOffset.UtcNow;
+        string header = NotificationSignature.Create(secret, at, signed);
+        Assert.True(NotificationSignature.Verify(secret, header, signed, at.AddMinutes(1)));
+        Assert.False(NotificationSignature.Verify(secret, header, Encoding.UTF8.GetBytes(webhook.Replace("srv-07", "srv-08")), at));
+        Assert.False(NotificationSignature.Verify(secret, header, signed, at.AddMinutes(6)));
+    }
+}

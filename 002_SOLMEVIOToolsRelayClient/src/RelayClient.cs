@@ -260,6 +260,16 @@ public sealed partial class RelayClient : IRelayPublisher, IRelayStatusSource, I
         catch (OperationCanceledException)
         {
         }
+
+        // Once the loops have ended, a later Start runs them again.
+        lock (_stateLock)
+        {
+            if (run.IsCompleted && _runTask == run)
+            {
+                _runTask = null;
+                _runCts = null;
+            }
+        }
     }
 
     /// <summary>Runs the sender and the inbox pull until <paramref name="stoppingToken"/> is triggered, then flushes (bounded by <see cref="RelayClientOptions.ShutdownFlushTimeout"/>).</summary>

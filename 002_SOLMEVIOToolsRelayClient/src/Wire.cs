@@ -57,13 +57,16 @@ internal static class Wire
     }
 
     /// <summary>
-    /// Der Outbox-Text ist genau ein JSON-Wert — dieselbe Weggabelung wie in <see cref="BuildIngest"/>. Leere Texte und
-    /// alles, was kein JSON ist oder zu tief verschachtelt ist, liefern <c>false</c>; ein <see cref="JsonException"/>
+    /// Der Outbox-Text ist genau ein JSON-Wert — dieselbe Weggabelung wie in <see cref="BuildIngest"/>. Leere Texte,
+    /// Texte, die kein gültiges UTF-8 sind, und alles, was kein JSON ist oder zu tief verschachtelt ist, liefern <c>false</c>; ein <see cref="JsonException"/>
     /// bedeutet hier: kein JSON, und <b>niemals einen Fehler</b>.
     /// </summary>
     public static bool IsSingleJsonValue(ReadOnlySpan<byte> bytes)
     {
         if (bytes.Length == 0) return false;               // ein leerer Text ist kein JSON-Wert
+        // The reader checks no UTF-8 inside strings, so a text in another encoding would make the
+        // whole ingest document invalid UTF-8; it goes as bytes.
+        if (!System.Text.Unicode.Utf8.IsValid(bytes)) return false;
         try
         {
             var reader = new Utf8JsonReader(bytes, new JsonReaderOptions { MaxDepth = 64 });

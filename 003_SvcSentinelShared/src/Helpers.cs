@@ -71,12 +71,13 @@ namespace SvcSentinel.Shared
             // Monitored services
             var svcs = s.GetSection("MonitoredServices").Get<List<MonitoredService>>() ?? new();
 
-            // Each lookup result is discarded, so nothing is carried over from the old entries. In
-            // particular, an in-memory LastAutoRestart is lost on reload unless the file provides
-            // it.
+            // An in-memory LastAutoRestart newer than the file's is carried over, so a restart whose
+            // save failed does not fire again for the same slot.
             foreach (var existing in Settings.MonitoredServices)
             {
                 var svc = svcs.FirstOrDefault(n => n.Name == existing.Name);
+                if (svc != null && existing.LastAutoRestart > (svc.LastAutoRestart ?? DateTime.MinValue))
+                    svc.LastAutoRestart = existing.LastAutoRestart;
             }
 
             // Replacing the list means an empty or missing section stops monitoring every service.
@@ -286,9 +287,10 @@ namespace SvcSentinel.Shared
                         Encoding.UTF8,
                         "application/json");
 
-                    // The HTTP status code is not checked. Any reply, even an error status, counts
-                    // as relaunched and triggers the notification.
-                    await _launchClient.PostAsync(url, body, ct);
+                    // An error status throws, so only an accepted launch counts as relaunched and
+                    // triggers the notification.
+                    using var response = await _launchClient.PostAsync(url, body, ct);
+                    response.EnsureSuccessStatusCode();
 
                     if (app.NotifyOnStop)
                         Alerts.Publish(AlertEvents.AppRelaunched(app));
@@ -346,7 +348,7 @@ namespace SvcSentinel.Shared
                 if (parts.Length == 7)
                     cron = string.Join(" ", parts.Take(6));
 
-                bool includingSeconds = cron.Split(' ').Length == 6;
+                bool includingSeconds = cron.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length == 6;
                 var schedule = NCrontab.CrontabSchedule.Parse(cron,
                     new CrontabSchedule.ParseOptions { IncludingSeconds = includingSeconds });
 

@@ -156,7 +156,9 @@ namespace SvcSentinel.Shared
 
         private static void DeleteFile(string path)
         {
-            try { File.Delete(path); } catch { }
+            // A failed delete throws, so a resume that did not happen is not taken for one; a
+            // missing folder holds no flag.
+            try { File.Delete(path); } catch (DirectoryNotFoundException) { }
         }
         #endregion
     }

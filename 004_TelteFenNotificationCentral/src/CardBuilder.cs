@@ -96,7 +96,7 @@ public static class CardBuilder
         if (card.OccurredUtc is { } when)
         {
             // Always rendered in UTC with a fixed pattern, so every client shows the same footer.
-            s.Add(when.UtcDateTime.ToString("d MMM, HH:mm") + " UTC");
+            s.Add(when.UtcDateTime.ToString("d MMM, HH:mm", System.Globalization.CultureInfo.InvariantCulture) + " UTC");
         }
 
         if (card.IsTest)

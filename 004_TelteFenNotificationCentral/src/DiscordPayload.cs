@@ -95,15 +95,15 @@ public static class DiscordPayload
             var fields = new System.Text.Json.Nodes.JsonArray();
             foreach (var fact in card.Facts.Take(25))
             {
-                // Once the budget reaches zero no more fields are added. A field started with
-                // little budget left can end up with empty name or value text.
-                if (budget <= 0)
+                // A field needs at least one character of name and one of value, so no field is
+                // added below two characters of budget and the name leaves one for the value.
+                if (budget < 2)
                 {
                     break;
                 }
                 fields.Add(new System.Text.Json.Nodes.JsonObject
                 {
-                    ["name"] = Take(NotificationText.OneLine(Defang(fact.Name), FieldNameMax), FieldNameMax, ref budget),
+                    ["name"] = Take(NotificationText.OneLine(Defang(fact.Name), FieldNameMax), Math.Min(FieldNameMax, budget - 1), ref budget),
                     ["value"] = Take(string.IsNullOrWhiteSpace(fact.Value) ? "—" : Defang(fact.Value!), FieldValueMax, ref budget),
                     ["inline"] = true,
                 });

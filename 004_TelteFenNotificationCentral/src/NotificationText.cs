@@ -20,11 +20,12 @@ public static class NotificationText
             return "";
         }
 
-        // Control characters other than tab and newline are dropped before measuring, so the
-        // length limit counts only visible text.
+        // Control characters other than tab, newline and carriage return are dropped before
+        // measuring, so the length limit counts only visible text; a lone carriage return, like a
+        // CR LF pair, becomes a newline.
         var text = new string(value.Where(
-            b => !char.IsControl(b) || b is '\t' or '\n').ToArray())
-            .Replace("\r", "\n").Trim();
+            b => !char.IsControl(b) || b is '\t' or '\n' or '\r').ToArray())
+            .Replace("\r\n", "\n").Replace("\r", "\n").Trim();
         if (text.Length <= max)
         {
             return text;

@@ -112,8 +112,8 @@ public static class TeamsPayload
     /// <summary>Escapes the characters that would break a markdown link target.</summary>
     private static string FileUrl(string url)
     {
-        // Only space, ampersand and closing parenthesis are encoded; other characters pass through
-        // unchanged.
-        return url.Replace(" ", "%20").Replace("&", "%26").Replace(")", "%29");
+        // Only space and closing parenthesis are encoded; other characters, such as the ampersands
+        // between query parameters, pass through unchanged.
+        return url.Replace(" ", "%20").Replace(")", "%29");
     }
 }

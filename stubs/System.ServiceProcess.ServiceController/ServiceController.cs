@@ -1,7 +1,8 @@
 // Stand-in for the Windows Service Control Manager: every service is one small file
 // "<name>.service" in the folder named by SVCSENTINEL_SCM_DIR (default: SvcSentinelScm under the
 // temp folder), holding the lines "DisplayName=...", "Status=Running|Stopped|..." and
-// optionally "Disabled=true". Start, Stop and the status reads act on that file.
+// optionally "Disabled=true". Start, Stop and the status reads act on that file; failures carry
+// the Win32 error code in their inner exception, as the real ones do.
 namespace System.ServiceProcess;
 
 public enum ServiceControllerStatus
@@ -14,6 +15,9 @@ public enum ServiceControllerStatus
     PausePending = 6,
     Paused = 7,
 }
+
+/// <summary>What WaitForStatus throws when the status is not reached in time.</summary>
+public class TimeoutException(string message) : SystemException(message);
 
 public class ServiceController : IDisposable
 {
@@ -42,7 +46,8 @@ public class ServiceController : IDisposable
     public void Start()
     {
         if (Read().TryGetValue("Disabled", out var disabled) && bool.TryParse(disabled, out var d) && d)
-            throw new InvalidOperationException($"Cannot start service {ServiceName} on computer '.'. The service is disabled.");
+            throw new InvalidOperationException($"Cannot start service {ServiceName} on computer '.'.",
+                new System.ComponentModel.Win32Exception(1058, "The service cannot be started because it is disabled."));
         if (Status == ServiceControllerStatus.Running)
             throw new InvalidOperationException($"An instance of the service {ServiceName} is already running.");
         Write(ServiceControllerStatus.Running);
@@ -75,7 +80,8 @@ public class ServiceController : IDisposable
     {
         if (_values is not null) return _values;
         if (!File.Exists(FilePath))
-            throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.");
+            throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.",
+                new System.ComponentModel.Win32Exception(1060, "The specified service does not exist as an installed service."));
         return _values = File.ReadAllLines(FilePath)
             .Select(l => l.Split(['='], 2))
             .Where(p => p.Length == 2)

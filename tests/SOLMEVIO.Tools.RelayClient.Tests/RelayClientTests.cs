@@ -64,21 +64,26 @@ public sealed class RelayClientTests : IDisposable
 
         Assert.True(client.TryEnqueue("Test.Alert", Body("{\"text\":\"disk\"}"), id));
         Assert.Equal(1, client.GetStatus().OutboxCount);
+        // JSON text in a single-byte encoding is no UTF-8: it travels as bytes.
+        byte[] legacy = Encoding.Latin1.GetBytes("{\"text\":\"Dienst gestört\"}");
+        Assert.True(client.TryEnqueue("Test.Alert", legacy, Guid.NewGuid()));
 
         client.Start();
-        await Until(() => client.GetStatus().SentTotal == 1);
+        await Until(() => client.GetStatus().SentTotal == 2);
         await client.StopAsync();
 
         var call = Assert.Single(_relay.Calls);
         Assert.Equal("http://127.0.0.1/relay/v1/ingest", call.Path);
         Assert.Equal("licence-token", call.Token);
-        var item = Assert.Single(call.Body.GetProperty("items").EnumerateArray());
+        var items = call.Body.GetProperty("items").EnumerateArray().ToList();
+        var item = items[0];
         Assert.Equal(id.ToString("D"), item.GetProperty("messageId").GetString());
         Assert.Equal("Test.Alert", item.GetProperty("type").GetString());
         Assert.Equal("disk", item.GetProperty("body").GetProperty("text").GetString());
+        Assert.Equal(legacy, items[1].GetProperty("bodyBase64").GetBytesFromBase64());
 
         RelayStatus status = client.GetStatus();
-        Assert.Equal((0L, 1L, 1L, RelayErrorKind.None), (status.OutboxCount, status.EnqueuedTotal, status.SentTotal, status.LastErrorKind));
+        Assert.Equal((0L, 2L, 2L, RelayErrorKind.None), (status.OutboxCount, status.EnqueuedTotal, status.SentTotal, status.LastErrorKind));
         Assert.NotNull(status.LastSuccessUtc);
         Assert.True(status.IsOwner);
     }

@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
+using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
 using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json;
+using Serilog;
 using SvcSentinel;
 using SvcSentinel_UI.Jobs;
 using SvcSentinel_UI.Updates;
@@ -78,6 +81,15 @@ public sealed class TrayAppTests : IDisposable
         Assert.Equal(ServiceControllerStatus.Running, Check("Stopped"));
         // Within the minute after that start, a stopped service is not started again.
         Assert.Equal(ServiceControllerStatus.Stopped, Check("Stopped"));
+
+        // A start that fails keeps its cause in the log; only a missing service counts as not installed.
+        var log = Path.Combine(_dir, "watchdog.log");
+        Log.Logger = new LoggerConfiguration().WriteTo.File(log).CreateLogger();
+        ((ConcurrentDictionary<string, DateTime>)typeof(ServiceWatchdog).GetField("_lastStartAttemptUtc", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
+        Assert.Equal(ServiceControllerStatus.Stopped, Check("Stopped\nDisabled=true"));
+        Log.CloseAndFlush();
+        Assert.Contains("because it is disabled", File.ReadAllText(log));
+        Assert.DoesNotContain("not installed", File.ReadAllText(log));
     }
 
     [Fact]

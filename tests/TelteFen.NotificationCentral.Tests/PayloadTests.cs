@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using Xunit;
 
 namespace TelteFen.NotificationCentral.Tests;
@@ -30,5 +31,14 @@ public class PayloadTests
         Assert.True(NotificationSignature.Verify(secret, header, signed, at.AddMinutes(1)));
         Assert.False(NotificationSignature.Verify(secret, header, Encoding.UTF8.GetBytes(webhook.Replace("srv-07", "srv-08")), at));
         Assert.False(NotificationSignature.Verify(secret, header, signed, at.AddMinutes(6)));
+
+        // Discord's shared budget runs out among the facts: no field is left without a name or a value.
+        FactLine[] facts = [.. Enumerable.Range(1, 10).Select(n => new FactLine("Fact " + n, new string('v', 500)))];
+        for (int cut = 0; cut < 510; cut++)
+        {
+            NotificationItem item = items[0] with { Text = new string('t', 2000 - cut), Facts = facts };
+            JsonElement fields = JsonDocument.Parse(DiscordPayload.Build(CardBuilder.Build([item], null))).RootElement.GetProperty("embeds")[0].GetProperty("fields");
+            Assert.All(fields.EnumerateArray(), f => Assert.False(f.GetProperty("name").GetString() == "" || f.GetProperty("value").GetString() == ""));
+        }
     }
 }

@@ -104,8 +104,8 @@ namespace SvcSentinel_UI.Forms
             _numericSvcPort.ValueChanged += (_, _) => MarkDirty();
             _textBoxIfaceIp.TextChanged += (_, _) => MarkDirty();
             _numericIfacePort.ValueChanged += (_, _) => MarkDirty();
-            _gridServices.CellValueChanged += (_, _) => MarkDirty();
-            _gridApps.CellValueChanged += (_, _) => MarkDirty();
+            _gridServices.CellValueChanged += (_, e) => { if (_gridServices.Columns[e.ColumnIndex].Name != "colSvcPause") MarkDirty(); };
+            _gridApps.CellValueChanged += (_, e) => { if (_gridApps.Columns[e.ColumnIndex].Name != "colAppPause") MarkDirty(); };
             _checkBoxEmailEnabled.CheckedChanged += (_, _) => MarkDirty();
             _textBoxSmtpServer.TextChanged += (_, _) => MarkDirty();
             _numericSmtpPort.ValueChanged += (_, _) => MarkDirty();

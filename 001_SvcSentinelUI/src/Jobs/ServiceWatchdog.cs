@@ -75,20 +75,25 @@ namespace SvcSentinel_UI.Jobs
                     serviceController.WaitForStatus(ServiceControllerStatus.Running, StartTimeout);
                     Log.Information("Service {Service} reached Running", ServiceName);
                 }
-                catch (System.TimeoutException ex)
+                catch (System.ServiceProcess.TimeoutException ex)
                 {
                     Log.Warning(ex, "Timed out waiting for service {Service} to reach Running within {Timeout}",
                         ServiceName, StartTimeout);
                 }
             }
-            catch (InvalidOperationException)
+            catch (InvalidOperationException ex) when (ex.InnerException is Win32Exception { NativeErrorCode: 1060 })
             {
-                // ServiceController reports a missing service (e.g. Win32 error 1060,
+                // ServiceController reports a missing service (Win32 error 1060,
                 // ERROR_SERVICE_DOES_NOT_EXIST) as an InvalidOperationException,
                 // so it is logged as informational rather than as an error.
                 Log.Information(
                     "Service {Service} is not installed on this machine.",
                     ServiceName);
+            }
+            catch (InvalidOperationException ex)
+            {
+                // Every other refusal (disabled, paused, stopping, access denied) keeps its cause.
+                Log.Error(ex, "Service {Service} could not be started", ServiceName);
             }
             catch (UnauthorizedAccessException ex)
             {

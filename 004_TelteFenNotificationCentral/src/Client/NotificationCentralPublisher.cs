@@ -161,7 +161,7 @@ public sealed class NotificationCentralPublisher : BackgroundService, INotificat
                 {
                     Interlocked.Increment(ref dropped);
                     log.LogError("Notification-centre publisher gave up on event {EventId} ({EventType}) after {MaxRetryAge} of retrying: {Error} ({Detail}). Dropped.",
-                                MaxRetryAge.TotalMinutes, request.EventId, request.EventType, ex.Error, ex.Detail);
+                                request.EventId, request.EventType, MaxRetryAge.TotalMinutes, ex.Error, ex.Detail);
                     return false;
                 }
                 // Uses the injected TimeProvider so tests can advance time. A cancelled wait

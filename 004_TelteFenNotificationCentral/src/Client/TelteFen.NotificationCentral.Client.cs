@@ -78,7 +78,7 @@ public sealed partial class NotificationCentralClient
     }
 
     public Task<TestResult> TestDestinationAsync(Guid id, string tenant, CancellationToken ct = default) =>
-        Req<TestResult>(HttpMethod.Post, DestPath(id, tenant), null, ct)!;
+        Req<TestResult>(HttpMethod.Post, DestPath(id, tenant, "/test"), null, ct)!;
 
     public async Task<IReadOnlyList<DeliveryInfo>> ListDeliveriesAsync(Guid id, string tenant, int take = 50,
         CancellationToken ct = default)

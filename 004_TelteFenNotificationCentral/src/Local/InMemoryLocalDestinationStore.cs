@@ -33,7 +33,7 @@ public sealed class InMemoryLocalDestinationStore : ILocalDestinationStore
     }
 
     /// <inheritdoc/>
-    public async Task<T> UpdateAsync<T>(Func<LocalState, T> selector, CancellationToken cancellationToken = default)
+    public async Task<T> UpdateAsync<T>(Func<LocalState, T> selector, bool durable = true, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(selector);
         await coordinator.WaitAsync(cancellationToken).ConfigureAwait(false);

@@ -152,7 +152,11 @@ public sealed class JsonFileLocalDestinationStore : ILocalDestinationStore, IDis
             // That copy is the fallback when the main file cannot be read.
             state = LoadFile(path + ".corrupt", problems);
             if (state is not null)
+            {
                 problems.Add("Backup of destinations restored from the newest *.corrupt file.");
+                // Marked for the next flush, so the restored state is written back to path.
+                dirty = true;
+            }
         }
 
         // A missing file, or an unreadable file with no usable backup, both start from an empty

@@ -60,6 +60,6 @@ public sealed class LocalDispatchDecision
         if (LastMergeLimit > 0) d.MergeLimit = Math.Clamp(LastMergeLimit, 1, NotificationItem.MaxMergeLimit);
         // Errors are stored capped at 5000 characters. An empty LastError leaves the stored error
         // unchanged unless ClearLastError was set.
-        if (!string.IsNullOrEmpty(LastError)) d.LastError = LocalDispatchRules.Cap(LastError, 5000);
+        if (!string.IsNullOrEmpty(LastError)) d.LastError = NotificationText.Truncate(LastError, 5000);
     }
 }

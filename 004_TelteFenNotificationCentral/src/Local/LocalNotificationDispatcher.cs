@@ -217,17 +217,17 @@ public sealed class LocalNotificationDispatcher : BackgroundService
                 logger.LogInformation(
                    "Delivered {count} item(s) to {kind} destination {id} (target {target}) in {elapsed} ms.",
                    batch,
-                   dest.Id, dest.Kind, dest.TargetHint, (int)result.Elapsed.TotalMilliseconds);
+                   dest.Kind, dest.Id, dest.TargetHint, (int)result.Elapsed.TotalMilliseconds);
                 break;
             case SendOutcome.Rejected:
                 logger.LogError(
-                   "Discarded one pending item for {kind} destination {id}: {reason}.", dest.Id,
-                   dest.Kind, batch, result.Error);
+                   "Discarded one pending item for {kind} destination {id}: {reason}.", dest.Kind,
+                   dest.Id, result.Error);
                 break;
             default:
                 logger.LogWarning(
                    "Delivery to {kind} destination {id} (target {target}) failed: {outcome} {error}. "
-                 + "Failure {failure}; next attempt {retry:O}.", dest.Id, dest.Kind, dest.TargetHint,
+                 + "Failure {failure}; next attempt {retry:O}.", dest.Kind, dest.Id, dest.TargetHint,
                    result.Outcome, result.Error, decision.ConsecutiveFailures,
                    decision.NextAttemptUtc);
                 break;
@@ -236,7 +236,7 @@ public sealed class LocalNotificationDispatcher : BackgroundService
         if (decision.Disable)
         {
             logger.LogWarning(
-               "Disabled {kind} destination {id}: {reason}.", dest.Id, dest.Kind,
+               "Disabled {kind} destination {id}: {reason}.", dest.Kind, dest.Id,
                decision.DisabledReason);
         }
     }

@@ -32,6 +32,11 @@ public class PayloadTests
         Assert.False(NotificationSignature.Verify(secret, header, Encoding.UTF8.GetBytes(webhook.Replace("srv-07", "srv-08")), at));
         Assert.False(NotificationSignature.Verify(secret, header, signed, at.AddMinutes(6)));
 
+        // A link's query keeps the ampersands between its parameters in the Teams card.
+        NotificationItem linked = items[0] with { Url = "https://ops.example.test/run?id=7&tab=log" };
+        string teams = TeamsPayload.Build(CardBuilder.Build([linked, linked with { EventId = "e2" }], null));
+        Assert.Contains("(https://ops.example.test/run?id=7&tab=log)", teams);
+
         // Discord's shared budget runs out among the facts: no field is left without a name or a value.
         FactLine[] facts = [.. Enumerable.Range(1, 10).Select(n => new FactLine("Fact " + n, new string('v', 500)))];
         for (int cut = 0; cut < 510; cut++)

@@ -64,12 +64,12 @@ namespace SvcSentinel
 		#endregion Log levels
 
 
-		#region Email Settings
+		#region License Settings
 		public static string LicenseKey { get; set; } = string.Empty;
 		public static string LicenseEmail { get; set; } = string.Empty;
-		#endregion Email Settings
+		#endregion License Settings
 
-		#region New Assigned
+		#region Notification and Monitoring Switches
 		/// <summary>
 		/// When false, alert emails (restarts, relaunches, invalid license) are not sent. GUI setting; default on.
 		/// </summary>
@@ -79,7 +79,7 @@ namespace SvcSentinel
 		/// Whether monitoring actions are currently allowed. Default allows.
 		/// </summary>
 		public static Func<bool> MonitoringAllowed { get; set; } = () => true;
-		#endregion New Added
+		#endregion Notification and Monitoring Switches
 
 		public static Infrastructure Infrastructure { get; set; } = new Infrastructure();
 

@@ -8,16 +8,16 @@ public static class AlertFactNames
     /// <summary>The service display name.</summary>
     public const string Service = "Service";
 
-    /// <summary>The watched service's display name.</summary>
+    /// <summary>The watched service's name.</summary>
     public const string ServiceName = "Service name";
 
-    /// <summary>The launched application's path.</summary>
+    /// <summary>The relaunched application's name.</summary>
     public const string Application = "Application";
 
-    /// <summary>The folder being watched.</summary>
+    /// <summary>The relaunched application's path.</summary>
     public const string Path = "Path";
 
-    /// <summary>The file action that triggered the alert.</summary>
+    /// <summary>The restart action that failed.</summary>
     public const string Action = "Action";
 
     /// <summary>The error of whatever failed.</summary>

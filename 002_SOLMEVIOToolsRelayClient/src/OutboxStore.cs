@@ -98,7 +98,7 @@ namespace SOLMEVIO.Tools.RelayClient
                 {
                     store.OpenConnections();
                 }
-                catch (SqliteException ex) when (store.IsOwner && (ex.SqliteErrorCode == 11 || ex.SqliteErrorCode == 26))
+                catch (SqliteException ex) when (store.IsOwner && (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CORRUPT || ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_NOTADB))
                 {
                     store.CloseConnections();
                     store.SetAside();

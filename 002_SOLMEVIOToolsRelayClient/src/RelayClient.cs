@@ -345,8 +345,8 @@ public sealed partial class RelayClient : IRelayPublisher, IRelayStatusSource, I
         OutboxStore? store = EnsureStore();
         if (store is null)
         {
-            SetSenderError(RelayErrorKind.OutboxUnavailable, TimeSpan.FromSeconds(30));
-            return Step.Fail(TimeSpan.FromSeconds(30));
+            SetSenderError(RelayErrorKind.OutboxUnavailable, StoreRetry);
+            return Step.Fail(StoreRetry);
         }
 
         if (!store.IsOwner)
@@ -686,7 +686,7 @@ public sealed partial class RelayClient : IRelayPublisher, IRelayStatusSource, I
         OutboxStore? store = EnsureStore();
         if (store is null)
         {
-            return TimeSpan.FromSeconds(30);
+            return StoreRetry;
         }
 
         if (!store.IsOwner)

@@ -555,7 +555,7 @@ public sealed partial class RelayClient : IRelayPublisher, IRelayStatusSource, I
                 SetSenderError(RelayErrorKind.LicenceRefused, _o.LicenceRetryInterval);
                 LogLimited("licence", () => _log.LogWarning(
                     "SOLMEVIO refused the licence ({Status}); messages are held and nothing is dropped. Trying again in {Minutes} minutes.",
-                    (int)r.Status, (int)_o.LicenceRetryInterval.TotalMinutes));
+                    r.Status, (int)_o.LicenceRetryInterval.TotalMinutes));
                 return Step.Fail(_o.LicenceRetryInterval);
 
             case 429:

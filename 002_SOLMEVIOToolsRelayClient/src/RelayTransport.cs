@@ -131,11 +131,10 @@ internal sealed class RelayTransport : IDisposable
             request.Content = content;
 
             using HttpResponseMessage response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
-            byte[] responseBody = Array.Empty<byte>();
             // Only a declared Content-Length is checked here; a body without one is read in full.
             if (response.Content.Headers.ContentLength is { } len && len > MaxResponseBytes)
                 return NoAnswer(baseUrl, (int)response.StatusCode);   // zu groß für eine Antwort des Relays: gilt als keine Antwort
-            responseBody = await response.Content.ReadAsByteArrayAsync(cts.Token).ConfigureAwait(false);
+            byte[] responseBody = await response.Content.ReadAsByteArrayAsync(cts.Token).ConfigureAwait(false);
 
             int status = (int)response.StatusCode;
             // A relay error code is looked for only on 4xx/5xx; it is what tells the relay apart

@@ -354,7 +354,7 @@ COMMIT;");
                     {
                         long dropSize = 0, dropCost = 0;
                         var droppedCount = 0;
-                        var del = new List<long>();
+                        var dropSeqs = new List<long>();
                         // Keeps reading batches of up to 500 rows until both shortfalls are
                         // covered or no candidate rows remain. OFFSET skips rows already chosen
                         // because nothing is deleted until selection ends.
@@ -365,19 +365,19 @@ COMMIT;");
                             // Only priority <= the new message, lowest priority first, oldest first within a priority.
                             pick.CommandText = "SELECT Seq, Size FROM Outbox WHERE Priority <= $p ORDER BY Priority, Seq LIMIT 500 OFFSET $skip;";
                             pick.Parameters.AddWithValue("$p", priority);
-                            pick.Parameters.AddWithValue("$skip", del.Count);
-                            var batch = false;
+                            pick.Parameters.AddWithValue("$skip", dropSeqs.Count);
+                            var gotRows = false;
                             using var r = pick.ExecuteReader();
                             while (r.Read() && (toDrop - dropSize > 0 || needBytes - dropCost > 0))
                             {
-                                batch = true;
-                                del.Add(r.GetInt64(0));
+                                gotRows = true;
+                                dropSeqs.Add(r.GetInt64(0));
                                 var rowSize = r.GetInt64(1);
                                 dropSize += rowSize;
                                 dropCost += rowSize + RowOverhead;
                                 droppedCount++;
                             }
-                            if (!batch)
+                            if (!gotRows)
                                 break;
                         }
                         // When even dropping every eligible row is not enough, the rollback leaves
@@ -388,15 +388,15 @@ COMMIT;");
                             return AddResult.Full;
                         }
 
-                        using (var del2 = _w.CreateCommand())
+                        using (var delete = _w.CreateCommand())
                         {
-                            del2.Transaction = tx;
-                            del2.CommandText = "DELETE FROM Outbox WHERE Seq = $s;";
-                            var ps = del2.Parameters.Add("$s", SqliteType.Integer);
-                            foreach (var s in del)
+                            delete.Transaction = tx;
+                            delete.CommandText = "DELETE FROM Outbox WHERE Seq = $s;";
+                            var ps = delete.Parameters.Add("$s", SqliteType.Integer);
+                            foreach (var s in dropSeqs)
                             {
                                 ps.Value = s;
-                                del2.ExecuteNonQuery();
+                                delete.ExecuteNonQuery();
                             }
                         }
 

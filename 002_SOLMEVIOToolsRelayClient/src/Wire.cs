@@ -173,16 +173,16 @@ internal static class Wire
                         System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTimeOffset c)
                     ? c : DateTimeOffset.UtcNow;
                 int delivery = e.TryGetProperty("deliveryCount", out JsonElement d) && d.ValueKind == JsonValueKind.Number && d.TryGetInt32(out int di) ? di : 1;
-                string ct = e.TryGetProperty("contentType", out JsonElement cti) && cti.ValueKind == JsonValueKind.String ? cti.GetString()! : "application/json";
+                string contentType = e.TryGetProperty("contentType", out JsonElement cti) && cti.ValueKind == JsonValueKind.String ? cti.GetString()! : "application/json";
                 byte[] content;
                 // A non-null "body" wins over "bodyBase64" and is re-encoded from its raw JSON
                 // text; an entry with neither, or with invalid base64, is skipped, not an error.
-                if (e.TryGetProperty("body", out JsonElement body2) && body2.ValueKind != JsonValueKind.Null)
-                    content = Encoding.UTF8.GetBytes(body2.GetRawText());
+                if (e.TryGetProperty("body", out JsonElement jsonBody) && jsonBody.ValueKind != JsonValueKind.Null)
+                    content = Encoding.UTF8.GetBytes(jsonBody.GetRawText());
                 else if (e.TryGetProperty("bodyBase64", out JsonElement b64) && b64.ValueKind == JsonValueKind.String)
                 { try { content = Convert.FromBase64String(b64.GetString()!); } catch (FormatException) { continue; } }
                 else continue;
-                records.Add(new RelayInboxMessage(id, seq, type, created, delivery, ct, content));
+                records.Add(new RelayInboxMessage(id, seq, type, created, delivery, contentType, content));
             }
             return records;
         }

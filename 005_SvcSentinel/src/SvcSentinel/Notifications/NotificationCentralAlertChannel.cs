@@ -60,9 +60,7 @@ internal sealed class NotificationCentralAlertChannel : IAlertChannel
         }
 
         // No destination at all: nothing would ever be delivered, so nothing is recorded.
-        bool any = await _hasDestinations(cancellationToken);
-
-        if (!any)
+        if (!await _hasDestinations(cancellationToken))
         {
             return;
         }

@@ -18,7 +18,7 @@ internal sealed class SvcSentinelUpdates
    private UpdateCheckResult? _beforeOff;
 
    /// <summary>The SvcSentinel product GUID.</summary>
-   public static Guid ProductGuid { get; } = Guid.Parse ( "6FBC0F95-703C-4BC5-85C7-5E530F5419A4" );
+   public static Guid ProductGuid { get; } = Guid.Parse ( ProductGuidText );
 
    /// <summary>The checker configuration for SvcSentinel.</summary>
    public static RatchetUpdateCheckerConfig Config () => new ()

@@ -22,7 +22,6 @@ namespace SvcSentinel_UI.Forms
         private static readonly string[] MonthNames = CultureInfo.InvariantCulture.DateTimeFormat.MonthNames;
         private static readonly string[] DayNames = CultureInfo.InvariantCulture.DateTimeFormat.DayNames;
 
-        /// <summary>One field's kind: its unit, its range and the names its values may use.</summary>
         /// <summary>
         /// One field's kind: its unit, its range, the words before one value, a list and a range,
         /// and the names its values may use.

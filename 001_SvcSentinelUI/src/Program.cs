@@ -49,13 +49,11 @@ internal static class Program
 		});
 
 		var assemblyVersion = Util.GetAppVersionNumber(VersionType.AssemblyFileVersionNumber);
-		var logger = AutoTicketLogging.AddAutoTicket(new LoggerConfiguration(), "SvcSentinel_UI", assemblyVersion)
+		Log.Logger = AutoTicketLogging.AddAutoTicket(new LoggerConfiguration(), "SvcSentinel_UI", assemblyVersion)
 			.MinimumLevel.Error()
 			.CreateLogger();
-		Log.Logger = logger;
 
-		var configBuilder = new ConfigurationBuilder().SetBasePath(Settings.ConfigsPath).AddJsonFile("SvcSentinel.json", optional: true, reloadOnChange: true);
-		var configuration = configBuilder.Build();
+		var configuration = new ConfigurationBuilder().SetBasePath(Settings.ConfigsPath).AddJsonFile("SvcSentinel.json", optional: true, reloadOnChange: true).Build();
 		var appSettingsSection = configuration.GetSection("SvcSentinel_Settings");
 		Helpers.AssignSettings(appSettingsSection).GetAwaiter().GetResult();
 		ChangeToken.OnChange(() => configuration.GetReloadToken(), () =>

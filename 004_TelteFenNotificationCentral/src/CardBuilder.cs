@@ -11,7 +11,7 @@ public static class CardBuilder
         IReadOnlyList<NotificationItem> items,
         string? sourceName,
         bool isTest = false,
-        int maxLines = 10)
+        int maxLines = NotificationLimits.DigestLines)
     {
         // An empty list throws because no card can be built from nothing.
         ArgumentNullException.ThrowIfNull(items);
@@ -30,15 +30,15 @@ public static class CardBuilder
             var only = items[0];
             return new NotificationCard(
                 Title: AsCardTitle(only),
-                Text: string.IsNullOrWhiteSpace(only.Text) ? null : NotificationText.Truncate(only.Text, 2000),
+                Text: string.IsNullOrWhiteSpace(only.Text) ? null : NotificationText.Truncate(only.Text, NotificationLimits.Text),
                 Level: only.ShownLevel,
                 Url: NotificationText.SafeLink(only.Url),
                 Facts: (only.Facts ?? Array.Empty<FactLine>())
                     .Where(f => f is not null && !string.IsNullOrWhiteSpace(f.Name))
-                    .Take(10)
+                    .Take(NotificationLimits.Facts)
                     .Select(f => new FactLine(
-                        NotificationText.OneLine(f.Name, 50),
-                        NotificationText.Truncate(f.Value, 500)))
+                        NotificationText.OneLine(f.Name, NotificationLimits.FactName),
+                        NotificationText.Truncate(f.Value, NotificationLimits.FactValue)))
                     .ToList(),
                 Lines: [],
                 MoreCount: 0,
@@ -113,14 +113,14 @@ public static class CardBuilder
     /// </summary>
     private static string AsCardTitle(NotificationItem b)
     {
-        var title = NotificationText.OneLine(b.Title, 200);
+        var title = NotificationText.OneLine(b.Title, NotificationLimits.Title);
         if (title.Length == 0)
         {
-            title = NotificationText.OneLine(b.EventType, 60);
+            title = NotificationText.OneLine(b.EventType, NotificationLimits.EventType);
         }
 
         // Shortened again after the prefix is added, so the full title still stays within 200
         // characters.
-        return b.Resolved ? NotificationText.OneLine("Resolved: " + title, 200) : title;
+        return b.Resolved ? NotificationText.OneLine("Resolved: " + title, NotificationLimits.Title) : title;
     }
 }

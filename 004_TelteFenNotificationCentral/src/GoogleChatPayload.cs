@@ -28,12 +28,12 @@ public static class GoogleChatPayload
         var widgets = new JsonArray();
         if (!string.IsNullOrWhiteSpace(card.Text))
         {
-            widgets.Add(Paragraph(Html(NotificationText.Truncate(card.Text, 2000))
+            widgets.Add(Paragraph(Html(NotificationText.Truncate(card.Text, NotificationLimits.Text))
                 .Replace("\n", "<br>")));
         }
         // Unlike the PagerDuty body, facts here are neither null-filtered nor truncated, and only
         // the first 10 are shown.
-        foreach (var fact in card.Facts.Take(10))
+        foreach (var fact in card.Facts.Take(NotificationLimits.Facts))
         {
             widgets.Add(new JsonObject
             {
@@ -117,7 +117,7 @@ public static class GoogleChatPayload
                 {
                     ["header"] = new JsonObject
                     {
-                        ["title"] = NotificationText.OneLine(card.Title, 200),
+                        ["title"] = NotificationText.OneLine(card.Title, NotificationLimits.Title),
                         ["subtitle"] = card.Source == null ? card.Level.ToString() : $"{card.Source} · {card.Level}",
                     },
                     ["sections"] = new JsonArray(new JsonObject { ["widgets"] = widgets }),

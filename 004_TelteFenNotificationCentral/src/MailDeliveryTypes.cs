@@ -107,7 +107,7 @@ public sealed record NotificationItem(
     [System.Text.Json.Serialization.JsonIgnore]
     public string EffectiveDedupKey => NotificationText.Truncate(
         string.IsNullOrWhiteSpace(DedupKey) ? App + "::" + Tenant + "::" + Scope + "::" + EventType : DedupKey!.Trim(),
-        255);
+        NotificationLimits.DedupKey);
 
     /// <summary>What the panel/targets show: all items are visibly green while <see cref="Resolved"/>; otherwise the app's own level.</summary>
     [System.Text.Json.Serialization.JsonIgnore]

@@ -30,7 +30,7 @@ public sealed record NotificationItem(
     public string EffectiveDedupKey =>
         NotificationText.Truncate(
             string.IsNullOrWhiteSpace(DedupKey) ? $"{App}:{Tenant}:{Scope}:{EventType}" : DedupKey.Trim(),
-            255);
+            NotificationLimits.DedupKey);
 
     /// <summary>The tone actually shown: a resolution is always good news; otherwise the raised tone.</summary>
     [JsonIgnore]

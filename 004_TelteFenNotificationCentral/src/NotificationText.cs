@@ -61,7 +61,7 @@ public static class NotificationText
         var trimmed = url.Trim();
         // Over 2000 characters, relative, non-http(s) or carrying user info all yield null rather
         // than an error.
-        if (trimmed.Length > 2000
+        if (trimmed.Length > NotificationLimits.Url
             || !Uri.TryCreate(trimmed, UriKind.Absolute, out var u)
             || (u.Scheme != Uri.UriSchemeHttps && u.Scheme != Uri.UriSchemeHttp)
             || !string.IsNullOrEmpty(u.UserInfo))

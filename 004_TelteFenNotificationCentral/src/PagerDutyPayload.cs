@@ -48,15 +48,15 @@ public static class PagerDutyPayload
             var custom = new JsonObject();
             if (!string.IsNullOrWhiteSpace(item.Text))
             {
-                custom["text"] = NotificationText.Truncate(item.Text, 2000);
+                custom["text"] = NotificationText.Truncate(item.Text, NotificationLimits.Text);
             }
             // Null facts and blank names are skipped before the limit of 10 is applied, so skipped
             // entries do not use up slots.
-            foreach (var fact in (item.Facts ?? Array.Empty<FactLine>()).Where(static f => f != null && !string.IsNullOrWhiteSpace(f.Name)).Take(10))
+            foreach (var fact in (item.Facts ?? Array.Empty<FactLine>()).Where(static f => f != null && !string.IsNullOrWhiteSpace(f.Name)).Take(NotificationLimits.Facts))
             {
                 // Names are flattened and cut to 50 characters, so two facts whose names match
                 // after that overwrite each other, and the last one wins.
-                custom[NotificationText.OneLine(fact.Name, 50)] = NotificationText.Truncate(fact.Value, 500);
+                custom[NotificationText.OneLine(fact.Name, NotificationLimits.FactName)] = NotificationText.Truncate(fact.Value, NotificationLimits.FactValue);
             }
 
             // Written after the facts, so a fact named "tenant" is replaced by the item's tenant.

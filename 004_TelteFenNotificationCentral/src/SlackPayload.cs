@@ -37,7 +37,7 @@ public static class SlackPayload
             var fields = new JsonArray();
             // Only the first ten facts are sent; any beyond that are dropped without adding to the
             // "more" count.
-            foreach (var fact in card.Facts.Take(10))
+            foreach (var fact in card.Facts.Take(NotificationLimits.Facts))
             {
                 // Truncation runs after escaping, so a cut can split an entity such as "&amp;" and
                 // the limit applies to the escaped length.

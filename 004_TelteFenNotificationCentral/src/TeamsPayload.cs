@@ -21,7 +21,7 @@ public static class TeamsPayload
         ArgumentNullException.ThrowIfNull(card);
 
         // Teams receives the title cut at 200 characters, not the 150 used for Slack.
-        var body = new JsonArray(new JsonObject { ["type"] = "TextBlock", ["text"] = CleanLinkLabel(NotificationText.OneLine(card.Title, 200)), ["style"] = "heading", ["weight"] = "bolder", ["wrap"] = true, ["color"] = TeamsColor(card.Level) });
+        var body = new JsonArray(new JsonObject { ["type"] = "TextBlock", ["text"] = CleanLinkLabel(NotificationText.OneLine(card.Title, NotificationLimits.Title)), ["style"] = "heading", ["weight"] = "bolder", ["wrap"] = true, ["color"] = TeamsColor(card.Level) });
 
         if (!string.IsNullOrWhiteSpace(card.Text))
         {
@@ -33,7 +33,7 @@ public static class TeamsPayload
         {
             var facts = new JsonArray();
             // The same ten-fact cap as Slack, keeping both outputs consistent.
-            foreach (var fact in card.Facts.Take(10))
+            foreach (var fact in card.Facts.Take(NotificationLimits.Facts))
             {
                 facts.Add(new JsonObject { ["title"] = CleanLinkLabel(fact.Name), ["value"] = CleanLinkLabel(fact.Value) });
             }

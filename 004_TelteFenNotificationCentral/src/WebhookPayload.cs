@@ -39,12 +39,12 @@ public static class WebhookPayload
             string.IsNullOrWhiteSpace(sourceName) ? null : sourceName,
             items.Select(c => new Event(
                 c.EventId, c.App, c.Tenant, c.Scope, c.EventType, c.Level.ToString(),
-                NotificationText.OneLine(c.Title, 200),
-                string.IsNullOrWhiteSpace(c.Text) ? null : NotificationText.Truncate(c.Text, 2000),
+                NotificationText.OneLine(c.Title, NotificationLimits.Title),
+                string.IsNullOrWhiteSpace(c.Text) ? null : NotificationText.Truncate(c.Text, NotificationLimits.Text),
                 NotificationText.SafeLink(c.Url),
                 (c.Facts ?? Array.Empty<FactLine>()).Where(f => f is not null && !string.IsNullOrWhiteSpace(f.Name))
-                    .Take(10)
-                    .Select(f => new Fact(NotificationText.OneLine(f.Name, 50), NotificationText.Truncate(f.Value, 500)))
+                    .Take(NotificationLimits.Facts)
+                    .Select(f => new Fact(NotificationText.OneLine(f.Name, NotificationLimits.FactName), NotificationText.Truncate(f.Value, NotificationLimits.FactValue)))
                     .ToList(),
                 c.OccurredUtc.ToUniversalTime(), c.EffectiveDedupKey, c.Resolved)).ToList());
         return JsonSerializer.Serialize(payload, Json);

@@ -128,23 +128,23 @@ public sealed class NotificationCentralRelayPublisher : INotificationPublisher
             WriteNullableText(w, "scope", string.IsNullOrWhiteSpace(e.Scope) ? null : NotificationText.OneLine(e.Scope, 100));
             w.WriteString("eventType", e.EventType);
             w.WriteString("severity", e.Severity);
-            w.WriteString("title", NotificationText.OneLine(e.Title, 200));
-            string text = NotificationText.Truncate(e.Text, 2000);
+            w.WriteString("title", NotificationText.OneLine(e.Title, NotificationLimits.Title));
+            string text = NotificationText.Truncate(e.Text, NotificationLimits.Text);
             WriteNullableText(w, "text", text.Length == 0 ? null : text);
             // An over-long URL becomes null rather than truncated, because a cut-off link would
             // point somewhere else.
-            WriteNullableText(w, "url", string.IsNullOrWhiteSpace(e.Url) || e.Url.Length > 2000 ? null : e.Url.Trim());
+            WriteNullableText(w, "url", string.IsNullOrWhiteSpace(e.Url) || e.Url.Length > NotificationLimits.Url ? null : e.Url.Trim());
             if (e.Facts is { } facts)
             {
                 w.WriteStartArray("facts");
                 // Null entries and blank names are skipped before the limit, so up to 10 usable
                 // facts are kept. Facts being null gives JSON null; an empty list gives an empty
                 // array.
-                foreach (var f in facts.Where(f => f is not null && !string.IsNullOrWhiteSpace(f.Name)).Take(10))
+                foreach (var f in facts.Where(f => f is not null && !string.IsNullOrWhiteSpace(f.Name)).Take(NotificationLimits.Facts))
                 {
                     w.WriteStartObject();
-                    w.WriteString("name", NotificationText.OneLine(f.Name, 50));
-                    w.WriteString("value", NotificationText.Truncate(f.Value, 500));
+                    w.WriteString("name", NotificationText.OneLine(f.Name, NotificationLimits.FactName));
+                    w.WriteString("value", NotificationText.Truncate(f.Value, NotificationLimits.FactValue));
                     w.WriteEndObject();
                 }
                 w.WriteEndArray();

@@ -110,7 +110,7 @@ public sealed partial class NotificationCentralClient
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        var title = NotificationText.OneLine(request.Title, 200);
+        var title = NotificationText.OneLine(request.Title, NotificationLimits.Title);
         // The title is reduced to one line of at most 200 characters; one that ends up empty is
         // rejected before any request is made.
         if (title.Length == 0)

@@ -24,7 +24,7 @@ public static partial class LocalDestinationRules
   /// separate check.
   /// </summary>
   public static bool IsEventType(string? value)
-    => value is { Length: > 0 and <= 60 } && EventTypePattern().IsMatch(value);
+    => value is { Length: > 0 and <= NotificationLimits.EventType } && EventTypePattern().IsMatch(value);
 
   public static bool TryName(string? value, out string name, out string error)
   {

@@ -42,17 +42,17 @@ public static class LocalEventRules
     if (string.IsNullOrEmpty(type))
       return Fail("event_type_required", out error);
     if (!LocalDestinationRules.IsEventType(type))
-      return Fail($"event_type_invalid_use_lowercase_dot_words_up_to_{60}", out error);
-    if (key is { Length: > 255 })
+      return Fail($"event_type_invalid_use_lowercase_dot_words_up_to_{NotificationLimits.EventType}", out error);
+    if (key is { Length: > NotificationLimits.DedupKey })
       return Fail("dedup_key_too_long_max_255", out error);
-    var title = NotificationText.OneLine(input.Title, 200);
+    var title = NotificationText.OneLine(input.Title, NotificationLimits.Title);
     if (title.Length == 0)
       return Fail("title_required", out error);
-    var body = NotificationText.Truncate(input.Text, 2000);
+    var body = NotificationText.Truncate(input.Text, NotificationLimits.Text);
     // Facts with null or blank names are skipped before Take(10), so blank entries do not use up
     // the ten slots.
-    var facts = (input.Facts ?? []).Where(f => f is not null && !string.IsNullOrWhiteSpace(f.Name)).Take(10)
-      .Select(f => new FactLine(NotificationText.OneLine(f.Name, 50), NotificationText.Truncate(f.Value, 500)))
+    var facts = (input.Facts ?? []).Where(f => f is not null && !string.IsNullOrWhiteSpace(f.Name)).Take(NotificationLimits.Facts)
+      .Select(f => new FactLine(NotificationText.OneLine(f.Name, NotificationLimits.FactName), NotificationText.Truncate(f.Value, NotificationLimits.FactValue)))
       .ToList();
     // A missing or default timestamp falls back to arrival time; an offset timestamp is converted
     // to UTC.
@@ -86,11 +86,11 @@ public static class LocalEventRules
     // Escaped app and tenant cannot contain '/', so the first two slashes always mark the segment
     // boundaries.
     var raw = Esc(appKey) + "/" + Esc(tenant) + "/" + key;
-    if (raw.Length <= 255)
+    if (raw.Length <= NotificationLimits.DedupKey)
       return raw;
     var suffix = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(raw)))[..16];
     // 255 minus 1 for "~" minus 16 hex chars leaves 238 characters of the raw key.
-    var cut = 255 - "~".Length - suffix.Length;
+    var cut = NotificationLimits.DedupKey - "~".Length - suffix.Length;
     // Stepping back one avoids cutting between a surrogate pair, leaving the result at 254
     // characters in that case.
     if (char.IsHighSurrogate(raw[cut - 1]))

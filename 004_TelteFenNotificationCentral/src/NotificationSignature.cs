@@ -51,7 +51,7 @@ public static class NotificationSignature
         }
 
         long? unix = null;
-        var legacy = new List<string>();
+        var signatures = new List<string>();
         foreach (var part in header.Split(','))
         {
             var segment = part.Trim();
@@ -73,12 +73,12 @@ public static class NotificationSignature
             {
                 // Every "h" field is kept, so a header may carry several signatures and verifies
                 // if any one matches.
-                legacy.Add(value);
+                signatures.Add(value);
             }
         }
 
         // Both fields are required; a header with only one of them never verifies.
-        if (unix == null || legacy.Count == 0)
+        if (unix == null || signatures.Count == 0)
         {
             return false;
         }
@@ -101,7 +101,7 @@ public static class NotificationSignature
         var valid = false;
         // Every candidate is compared, with no early exit on a match, so the time taken does not
         // reveal which one matched.
-        foreach (var candidate in legacy)
+        foreach (var candidate in signatures)
         {
             // FixedTimeEquals returns false on a length mismatch, so a truncated or upper-case hex
             // value never matches.

@@ -57,10 +57,10 @@ public static class SlackPayload
                 var body = Escape(line.Text);
                 // Inside a link the label is escaped but the URL only has its delimiters
                 // percent-encoded; "&" in a URL is left as is.
-                var line_ = line.Url != null ? NotificationText.Marker(line.Level) + " <" + SafeUrl(line.Url) + "|" + body + ">" : NotificationText.Marker(line.Level) + " " + body;
+                var rendered = line.Url != null ? NotificationText.Marker(line.Level) + " <" + SafeUrl(line.Url) + "|" + body + ">" : NotificationText.Marker(line.Level) + " " + body;
                 // The +1 reserves room for the newline joining this line to the previous one,
                 // keeping the section within TextMax.
-                if (text.Length + line_.Length + 1 > TextMax)
+                if (text.Length + rendered.Length + 1 > TextMax)
                 {
                     // Stops at the first line that does not fit instead of skipping to shorter
                     // ones, so lines keep their order and the unshown ones form a contiguous tail.
@@ -72,7 +72,7 @@ public static class SlackPayload
                     text.Append('\n');
                 }
 
-                text.Append(line_);
+                text.Append(rendered);
                 shown++;
             }
 

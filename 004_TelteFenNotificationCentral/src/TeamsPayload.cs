@@ -51,7 +51,7 @@ public static class TeamsPayload
                 var label = CleanLinkLabel(line.Text);
                 // Parentheses were substituted for square brackets in the label; the target has
                 // ")" encoded so it cannot close the link early.
-                var text = line.Url != null ? NotificationText.Marker(line.Level) + " [" + LinkLabel(label) + "](" + FileUrl(line.Url) + ")" : NotificationText.Marker(line.Level) + " " + label;
+                var text = line.Url != null ? NotificationText.Marker(line.Level) + " [" + LinkLabel(label) + "](" + SafeUrl(line.Url) + ")" : NotificationText.Marker(line.Level) + " " + label;
                 body.Add(new JsonObject { ["type"] = "TextBlock", ["text"] = text, ["wrap"] = true, ["size"] = "small" });
             }
         }
@@ -110,7 +110,7 @@ public static class TeamsPayload
     }
 
     /// <summary>Escapes the characters that would break a markdown link target.</summary>
-    private static string FileUrl(string url)
+    private static string SafeUrl(string url)
     {
         // Only space and closing parenthesis are encoded; other characters, such as the ampersands
         // between query parameters, pass through unchanged.

@@ -140,10 +140,10 @@ public sealed partial class NotificationCentralClient
             // plan means exactly one post.
             if (outcome.Outcome != MailOutcome.Transient || attempts > plan.Count)
                 return outcome;
-            var wait2 = plan[attempts - 1];
+            var wait = plan[attempts - 1];
             // A zero or negative delay in the plan retries at once without awaiting Task.Delay.
-            if (wait2 <= TimeSpan.Zero) continue;
-            await Task.Delay(wait2, ct).ConfigureAwait(false);
+            if (wait <= TimeSpan.Zero) continue;
+            await Task.Delay(wait, ct).ConfigureAwait(false);
         }
     }
 

@@ -206,17 +206,17 @@ public sealed class JsonFileLocalDestinationStore : ILocalDestinationStore, IDis
         // kept ciphertext. When the main file fails to parse, the method returns before this line
         // and the backup load fills the map instead.
         rawTargets.Clear();
-        foreach (FileDestination file2 in model.Destinations ?? new List<FileDestination>())
+        foreach (FileDestination stored in model.Destinations ?? new List<FileDestination>())
         {
-            LocalDestinationRecord record = file2.ToRecord();
+            LocalDestinationRecord record = stored.ToRecord();
             try
             {
                 // A missing protected target loads as an empty string. That empty string is also
                 // what FileDestination.From checks before it reuses raw ciphertext.
-                record.Target = file2.TargetProtected is null ? string.Empty : protector.Unprotect(file2.TargetProtected);
-                record.SigningSecret = file2.SigningSecretProtected is null
+                record.Target = stored.TargetProtected is null ? string.Empty : protector.Unprotect(stored.TargetProtected);
+                record.SigningSecret = stored.SigningSecretProtected is null
                     ? null
-                    : protector.Unprotect(file2.SigningSecretProtected);
+                    : protector.Unprotect(stored.SigningSecretProtected);
             }
             catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException
                                            or PlatformNotSupportedException or FormatException)
@@ -228,7 +228,7 @@ public sealed class JsonFileLocalDestinationStore : ILocalDestinationStore, IDis
                 // This keeps the original ciphertext for this id so that FileDestination.From can
                 // write it back on flush. Without it, the next save would replace the target with
                 // null.
-                rawTargets[record.Id] = (file2.TargetProtected, file2.SigningSecretProtected);
+                rawTargets[record.Id] = (stored.TargetProtected, stored.SigningSecretProtected);
                 problems.Add("Some destination targets are not readable on this machine or under this account.");
             }
 

@@ -41,7 +41,7 @@ public sealed class LocalNotificationDispatcher : BackgroundService
         await Task.Yield();
         // This task is started once and awaited only after the loop ends.
         var fire = service.ProcessQueueAsync(stoppingToken);
-        var cleared = DateTime.MinValue;
+        var lastFailureLogged = DateTime.MinValue;
         while (!stoppingToken.IsCancellationRequested)
         {
             try
@@ -55,9 +55,9 @@ public sealed class LocalNotificationDispatcher : BackgroundService
                 var now = clock.GetUtcNow().UtcDateTime;
                 // Pass failures are logged at most once every five minutes, and only with the
                 // exception type name.
-                if (now - cleared > TimeSpan.FromMinutes(5))
+                if (now - lastFailureLogged > TimeSpan.FromMinutes(5))
                 {
-                    cleared = now;
+                    lastFailureLogged = now;
                     logger.LogError(
                        "Dispatcher pass failed: {exception}. Will retry every {interval} seconds.",
                        ex.GetType()
@@ -66,7 +66,7 @@ public sealed class LocalNotificationDispatcher : BackgroundService
             }
 
             // The loop waits between passes. Cancellation here ends the loop.
-            try { await service.A().A(Options.PollInterval, stoppingToken).ConfigureAwait(false); }
+            try { await service.A().WaitAsync(Options.PollInterval, stoppingToken).ConfigureAwait(false); }
             catch (OperationCanceledException) { break; }
         }
 
@@ -143,7 +143,7 @@ public sealed class LocalNotificationDispatcher : BackgroundService
                                     dest.Target,
                                     dest.SigningSecret,
                                     items.Select(i => i.Item).ToList(),
-                                    Options.A(),
+                                    Options.EffectiveDisplayName(),
                                     Guid.NewGuid()
                                        .ToString("N"),
                                     false)
@@ -181,7 +181,7 @@ public sealed class LocalNotificationDispatcher : BackgroundService
         {
             // The update uses CancellationToken.None so that a send which already happened is
             // recorded even while shutting down.
-            var read = await store.UpdateAsync(s =>
+            var applied = await store.UpdateAsync(s =>
                                {
                                    var d = s.Destinations.FirstOrDefault(x => x.Id == dest.Id);
                                    // If the destination was removed during the send, nothing is
@@ -200,7 +200,7 @@ public sealed class LocalNotificationDispatcher : BackgroundService
                                }
                            , true, CancellationToken.None)
                .ConfigureAwait(false);
-            if (read) LogOutcome(dest, result, items.Count, decision);
+            if (applied) LogOutcome(dest, result, items.Count, decision);
         }
 
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

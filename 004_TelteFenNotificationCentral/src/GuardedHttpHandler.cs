@@ -42,7 +42,7 @@ public static class GuardedHttpHandler
       ? new[] { literal }
       : await System.Net.Dns.GetHostAddressesAsync(host, ct).ConfigureAwait(false);
     // With the local network allowed, the host's own addresses are not excluded.
-    var eigene = allowLocalNetwork ? (IReadOnlySet<IPAddress>)new HashSet<IPAddress>() : NetGuard.OwnAddresses();
+    var eigene = allowLocalNetwork ? new HashSet<IPAddress>() : NetGuard.OwnAddresses();
     bool adresseErlaubt(IPAddress item) => allowLocalNetwork
       ? NetGuard.IsPublicOrLocalNetwork(item) : NetGuard.IsAllowed(item, eigene);
     // Only approved addresses are connected to, so the resolved result cannot be swapped for

@@ -53,7 +53,7 @@ public sealed record UpdateDestinationRequest(
         builder.Append("Name = ").Append(Name)
             .Append(", Target = ").Append(Target == null ? "(unchanged)" : "(redacted)")
             .Append(", Scope = ").Append(Scope)
-            .Append(", Enabled = ").Append((object?)Enabled);
+            .Append(", Enabled = ").Append(Enabled);
         return true;
     }
 }

@@ -16,7 +16,7 @@ public static class DestinationKinds
         return Enum.TryParse(value.Trim(), true, out kind) && Enum.IsDefined(kind);
     }
 
-    /// <summary>Whether a kind is intentionally local-only in this phase.</summary>
+    /// <summary>Whether a kind is intentionally local-only.</summary>
     public static bool IsLocalOnly(DestinationKind kind) => kind == DestinationKind.Smtp;
 
     /// <summary>Whether a kind should be centralized and shared by desktop clients.</summary>

@@ -9,12 +9,12 @@ namespace TelteFen.NotificationCentral.Client;
 
 /// <summary>
 /// DI registration for the durable relay path (SOLMEVIO_Tools_RelayClient): the
-/// local append-only outbox is a reserved CRITICAL lane per ADR-0009 §7a.1.
+/// local append-only outbox is a reserved CRITICAL lane.
 /// Defaults are persisted-and-retried; every knob MaxOutboxBytes, durable
 /// commits and the rest - stays overridable through the tune callback.
 /// The singleton [INotificationPublisher] is the relay-backed
-/// [NotificationCentralRelayPublisher] when a relay client is registered
-/// (ADR-0009 §7b.6): a synchronous dispatch (IsAsync false) keeps the
+/// [NotificationCentralRelayPublisher] when a relay client is registered:
+/// a synchronous dispatch (IsAsync false) keeps the
 /// awaited subscriber contract, an asynchronous one is FIRE-AND-FORGET.
 /// </summary>
 public static class NotificationCentralRelayServiceCollectionExtensions
@@ -27,7 +27,7 @@ public static class NotificationCentralRelayServiceCollectionExtensions
 
     /// <summary>
     /// Applies the default relay wiring to a [RelayClientOptions] instance: the local
-    /// append-only outbox is a reserved CRITICAL lane per ADR-0009 §7a.1.
+    /// append-only outbox is a reserved CRITICAL lane.
     /// </summary>
     /// <param name="o">The options instance to be configured.</param>
     /// <param name="outboxPath">The path of the local outbox file.</param>
@@ -66,7 +66,7 @@ public static class NotificationCentralRelayServiceCollectionExtensions
 
     /// <summary>
     /// Registers the durable relay path (SOLMEVIO_Tools_RelayClient). The local append-only outbox is
-    /// a reserved CRITICAL lane per ADR-0009 §7a.1: defaults persisted and retried. Every knob
+    /// a reserved CRITICAL lane: defaults persisted and retried. Every knob
     /// (MaxOutboxBytes, DurableCommits, FullPolicy) stays overridable through [tune]
     /// </summary>
     /// <param name="services">The DI services.</param>
@@ -132,8 +132,8 @@ public static class NotificationCentralRelayServiceCollectionExtensions
 
     /// <summary>
     /// Builds the singleton [INotificationPublisher]: the relay-backed
-    /// [NotificationCentralRelayPublisher] takes part when a relay client is registered
-    /// (ADR-0009 §7b.6); without one the HTTP publisher remains the plain single-service wiring.
+    /// [NotificationCentralRelayPublisher] takes part when a relay client is registered;
+    /// without one the HTTP publisher remains the plain single-service wiring.
     /// </summary>
     /// <param name="sp">The service provider.</param>
     /// <returns>The routing publisher.</returns>
